@@ -1,0 +1,66 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Media;
+
+namespace Lime.App.Views;
+
+public partial class MainWindow : Window
+{
+    private static class StatusRowTemplate
+    {
+        internal static Control Build()
+        {
+            // Fixed columns total 550 px (150+104+180+66+50) and the star column gets the rest, so
+            // an 800 px row leaves 250 px for the status message, and narrower rows shrink it
+            // first.
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions
+                {
+                    new ColumnDefinition(150, GridUnitType.Pixel),
+                    new ColumnDefinition(104, GridUnitType.Pixel),
+                    new ColumnDefinition(180, GridUnitType.Pixel),
+                    new ColumnDefinition(66, GridUnitType.Pixel),
+                    new ColumnDefinition(1, GridUnitType.Star),
+                    new ColumnDefinition(50, GridUnitType.Pixel)
+                },
+                Margin = new Thickness(0, 1, 0, 1)
+            };
+
+            var title = AddCell(grid, 0, "Name");
+            title.FontWeight = FontWeight.SemiBold;
+            title.TextTrimming = TextTrimming.CharacterEllipsis;
+
+            AddCell(grid, 1, "PendingOperationCount", "Muted");
+
+            var detail = AddCell(grid, 2, "Detail");
+            detail.TextTrimming = TextTrimming.CharacterEllipsis;
+
+            AddCell(grid, 3, "State", "Ink2");
+
+            var status = AddCell(grid, 4, "StatusText", "Ink2");
+            status.FontSize = 12;
+            status.TextTrimming = TextTrimming.CharacterEllipsis;
+
+            var count = AddCell(grid, 5, "Count");
+            count.TextAlignment = TextAlignment.Center;
+
+            return grid;
+        }
+
+        private static TextBlock AddCell(Grid grid, int column, string path, string? foregroundKey = null)
+        {
+            var cell = new TextBlock();
+            grid.Children.Add(cell);
+            Grid.SetColumn(cell, column);
+            // Bound to the resource observable rather than read once, so the colour follows theme
+            // changes once the cell is in the tree.
+            if (foregroundKey != null)
+                cell.Bind(TextBlock.ForegroundProperty, cell.GetResourceObservable(foregroundKey));
+            // The path resolves against the row's inherited DataContext.
+            cell.Bind(TextBlock.TextProperty, new Binding(path));
+            return cell;
+        }
+    }
+}
