@@ -44,7 +44,7 @@ public class App : Application
                 }
                 else if (Program.ScreenshotTab == "student")
                 {
-                    desktop.MainWindow = new StudentEditWindow(new StudentEditViewModel(studentId: 1));
+                    desktop.MainWindow = new StudentEditWindow(new StudentEditViewModel(editSid: 10101));
                 }
                 else
                 {

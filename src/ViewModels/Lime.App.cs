@@ -13,7 +13,6 @@ using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lime.App.ViewModels;
-using Lime.Entity;
 using Microsoft.EntityFrameworkCore;
 using System.Net.Http;
 using CoreTabItem = Avalonia.Controls.TabItem;

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using CommunityToolkit.Mvvm.Input;
-using Lime.App.Messages;
 using Lime.App.ViewModels;
 
 namespace Lime.App.Views;
@@ -60,7 +59,7 @@ public partial class MainWindow : Window
                                     Padding = new Thickness(6.0, 1.0, 6.0, 1.0),
                                     Background = new ImmutableSolidColorBrush(16777215U),
                                     Foreground = new ImmutableSolidColorBrush(4280973526U),
-                                    [!Button.CommandProperty] = new Binding("DataContext.EditEntryCommand")
+                                    [!Button.CommandProperty] = new Binding("DataContext.EditLogCommand")
                                     {
                                         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                                         {
@@ -76,7 +75,7 @@ public partial class MainWindow : Window
                                     Padding = new Thickness(6.0, 1.0, 6.0, 1.0),
                                     Background = new ImmutableSolidColorBrush(16777215U),
                                     Foreground = new ImmutableSolidColorBrush(4291836731U),
-                                    [!Button.CommandProperty] = new Binding("DataContext.DeleteEntryCommand")
+                                    [!Button.CommandProperty] = new Binding("DataContext.DeleteLogCommand")
                                     {
                                         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                                         {
@@ -94,16 +93,16 @@ public partial class MainWindow : Window
                             {
                                 new TextBlock
                                 {
-                                    // The entry's Tag appears as a small header above the Text
+                                    // The entry's Date appears as a small header above the Content
                                     // body. The body wraps, so long text grows the entry's height
                                     // instead of its width.
-                                    [!TextBlock.TextProperty] = new Binding("Tag"),
+                                    [!TextBlock.TextProperty] = new Binding("Date"),
                                     Classes = { "sub", },
                                 },
                                 new TextBlock
                                 {
                                     FontSize = 14.0,
-                                    [!TextBlock.TextProperty] = new Binding("Text"),
+                                    [!TextBlock.TextProperty] = new Binding("Content"),
                                     TextWrapping = TextWrapping.Wrap,
                                 },
                             },

@@ -28,22 +28,22 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0, 1, 0, 1)
             };
 
-            var title = AddCell(grid, 0, "Name");
+            var title = AddCell(grid, 0, "University");
             title.FontWeight = FontWeight.SemiBold;
             title.TextTrimming = TextTrimming.CharacterEllipsis;
 
-            AddCell(grid, 1, "PendingOperationCount", "Muted");
+            AddCell(grid, 1, "Sido", "Muted");
 
-            var detail = AddCell(grid, 2, "Detail");
+            var detail = AddCell(grid, 2, "Major");
             detail.TextTrimming = TextTrimming.CharacterEllipsis;
 
-            AddCell(grid, 3, "State", "Ink2");
+            AddCell(grid, 3, "Field", "Ink2");
 
-            var status = AddCell(grid, 4, "StatusText", "Ink2");
+            var status = AddCell(grid, 4, "Jobs", "Ink2");
             status.FontSize = 12;
             status.TextTrimming = TextTrimming.CharacterEllipsis;
 
-            var count = AddCell(grid, 5, "Count");
+            var count = AddCell(grid, 5, "Quota");
             count.TextAlignment = TextAlignment.Center;
 
             return grid;

@@ -18,20 +18,6 @@ public partial class MainWindow : Window
     private readonly TextBlock _clockLabel;
     private DateTime? _lastIdleClockUpdate;
 
-    public MainWindow()
-    {
-        InitializeComponent();
-
-        _clock = new LessonClock();
-        _clockText = this.FindControl<TextBlock>("ClockText")!;
-        _clockLabel = this.FindControl<TextBlock>("ClockLabel")!;
-
-        // Controls may only be touched on the UI thread, so every clock change is queued there.
-        _clock.PropertyChanged += (_, _) => Dispatcher.UIThread.Post(UpdateClock);
-        // Fills the header once now instead of leaving it blank until the clock first changes.
-        UpdateClock();
-    }
-
     private void UpdateClock()
     {
         _clockText.Text = _clock.Display;

@@ -25,20 +25,20 @@ public partial class MainWindow
             panel.Children.Add(title);
 
             var description = new TextBlock();
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Detail"));
             description.Classes.Add("muted");
             description.TextWrapping = TextWrapping.Wrap;
             panel.Children.Add(description);
 
             var importButton = new Button();
             importButton.Classes.Add("nav");
-            importButton.Bind(ContentControl.ContentProperty, new Binding("ImportLabel"));
+            importButton.Bind(ContentControl.ContentProperty, new Binding("ActionLabel"));
             importButton.FontSize = 11;
             importButton.Padding = new Thickness(10, 3, 10, 3);
             importButton.HorizontalAlignment = HorizontalAlignment.Left;
-            // The button is hidden while CanImport is false, and a hidden button takes no layout
+            // The button is hidden while HasAction is false, and a hidden button takes no layout
             // space.
-            importButton.Bind(Visual.IsVisibleProperty, new Binding("CanImport"));
+            importButton.Bind(Visual.IsVisibleProperty, new Binding("HasAction"));
             // Every built item subscribes the same window handler.
             importButton.Click += OnCurriculumImportClick;
             panel.Children.Add(importButton);
@@ -67,13 +67,13 @@ public partial class MainWindow
             };
 
             var label = new TextBlock();
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Exam"));
             label.Classes.Add("muted");
             label.VerticalAlignment = VerticalAlignment.Center;
             panel.Children.Add(label);
 
             var value = new TextBlock();
-            value.Bind(TextBlock.TextProperty, new Binding("Value"));
+            value.Bind(TextBlock.TextProperty, new Binding("Avg"));
             value.FontWeight = FontWeight.Bold;
             value.FontSize = 16;
             // The accent is read once per built item, not bound, so existing items keep the brush
@@ -87,10 +87,10 @@ public partial class MainWindow
             panel.Children.Add(value);
 
             var note = new TextBlock();
-            note.Bind(TextBlock.TextProperty, new Binding("Note"));
+            note.Bind(TextBlock.TextProperty, new Binding("Delta"));
             note.FontSize = 12;
             note.FontWeight = FontWeight.SemiBold;
-            note.Bind(TextBlock.ForegroundProperty, new Binding("NoteBrush"));
+            note.Bind(TextBlock.ForegroundProperty, new Binding("DeltaColor"));
             note.VerticalAlignment = VerticalAlignment.Center;
             panel.Children.Add(note);
 

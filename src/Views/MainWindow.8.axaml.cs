@@ -30,7 +30,7 @@ public partial class MainWindow : Window
 
         var captionText = new TextBlock();
         tile.Children.Add(captionText);
-        captionText.Bind(TextBlock.TextProperty, new Binding("Caption"));
+        captionText.Bind(TextBlock.TextProperty, new Binding("Subject"));
         captionText.Classes.Add("sub");
         captionText.TextAlignment = TextAlignment.Center;
 
@@ -45,13 +45,13 @@ public partial class MainWindow : Window
 
         var connectionText = new TextBlock();
         headerRow.Children.Add(connectionText);
-        connectionText.Bind(TextBlock.TextProperty, new Binding("IsConnected"));
+        connectionText.Bind(TextBlock.TextProperty, new Binding("Big"));
         connectionText.FontWeight = FontWeight.Bold;
         connectionText.FontSize = 15;
 
         var modeBadge = new Border();
         headerRow.Children.Add(modeBadge);
-        modeBadge.Bind(Border.BackgroundProperty, new Binding("ModeBackground"));
+        modeBadge.Bind(Border.BackgroundProperty, new Binding("BadgeBg"));
         modeBadge.CornerRadius = new CornerRadius(6);
         // The badge gets 6 of horizontal padding and no vertical padding.
         modeBadge.Padding = new Thickness(6, 0);
@@ -59,14 +59,14 @@ public partial class MainWindow : Window
 
         var modeText = new TextBlock();
         modeBadge.Child = modeText;
-        modeText.Bind(TextBlock.TextProperty, new Binding("ModeLabel"));
-        modeText.Bind(TextBlock.ForegroundProperty, new Binding("ModeForeground"));
+        modeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+        modeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeFg"));
         modeText.FontSize = 11;
         modeText.FontWeight = FontWeight.Bold;
 
         var stateText = new TextBlock();
         tile.Children.Add(stateText);
-        stateText.Bind(TextBlock.TextProperty, new Binding("StateLabel"));
+        stateText.Bind(TextBlock.TextProperty, new Binding("Sub"));
         stateText.FontSize = 12;
         // The brush is looked up once, when the tile is built, so a later theme change does not
         // recolour it. If "Ink2" is missing or is not a brush, the state line keeps its inherited

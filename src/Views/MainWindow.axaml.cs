@@ -4,6 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Lime.App.Services;
 using Lime.App.ViewModels;
 
 namespace Lime.App.Views;
@@ -20,6 +22,16 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+
+        _clock = new LessonClock();
+        _clockText = this.FindControl<TextBlock>("ClockText")!;
+        _clockLabel = this.FindControl<TextBlock>("ClockLabel")!;
+
+        // Controls may only be touched on the UI thread, so every clock change is queued there.
+        _clock.PropertyChanged += (_, _) => Dispatcher.UIThread.Post(UpdateClock);
+        // Fills the header once now instead of leaving it blank until the clock first changes.
+        UpdateClock();
+        SetupTemplates();
         // DataContext can change more than once; the cat is created only on the first
         // MainViewModel, and the handler is removed before being added so a repeated assignment of
         // the same view model never subscribes twice.

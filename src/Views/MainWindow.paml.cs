@@ -12,12 +12,12 @@ public partial class MainWindow : Window
     private partial class XamlClosure_4
     {
         /// <summary>
-        /// Builds the row for one job. The bindings have no source, so they resolve against the
-        /// row's DataContext, which is expected to be a JobViewModel.
+        /// Builds the row for one admission match. The bindings have no source, so they resolve against the
+        /// row's DataContext, which is expected to be a UnivMatchVM.
         /// </summary>
         public static object Build_29(System.IServiceProvider param)
         {
-            // Only the parameters column (*) stretches. The other six widths are fixed so the
+            // Only the track column (*) stretches. The other six widths are fixed so the
             // columns line up across rows.
             var grid = new Grid
             {
@@ -31,7 +31,7 @@ public partial class MainWindow : Window
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             Grid.SetColumn(idText, 0);
-            idText.Bind(TextBlock.TextProperty, new Binding(nameof(JobViewModel.Id)));
+            idText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Univ)));
             grid.Children.Add(idText);
 
             var schedulerText = new TextBlock
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             Grid.SetColumn(schedulerText, 1);
-            schedulerText.Bind(TextBlock.TextProperty, new Binding(nameof(JobViewModel.SchedulerId)));
+            schedulerText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Unit)));
             grid.Children.Add(schedulerText);
 
             var parametersText = new TextBlock
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             // The brush is looked up by resource key, so it follows later changes to that
             // resource. The lookup only resolves once the row is in a tree that defines "Ink2".
             parametersText.Bind(TextBlock.ForegroundProperty, parametersText.GetResourceObservable("Ink2"));
-            parametersText.Bind(TextBlock.TextProperty, new Binding(nameof(JobViewModel.ParametersJson)));
+            parametersText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Track)));
             grid.Children.Add(parametersText);
 
             var completedText = new TextBlock
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
                 TextAlignment = TextAlignment.Center
             };
             Grid.SetColumn(completedText, 3);
-            completedText.Bind(TextBlock.TextProperty, new Binding(nameof(JobViewModel.CompletedTasks)));
+            completedText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Ratio)));
             grid.Children.Add(completedText);
 
             var failedText = new TextBlock
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                 TextAlignment = TextAlignment.Center
             };
             Grid.SetColumn(failedText, 4);
-            failedText.Bind(TextBlock.TextProperty, new Binding(nameof(JobViewModel.FailedTasks)));
+            failedText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Avg)));
             grid.Children.Add(failedText);
 
             var progressText = new TextBlock
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
                 TextAlignment = TextAlignment.Center
             };
             Grid.SetColumn(progressText, 5);
-            progressText.Bind(TextBlock.TextProperty, new Binding(nameof(JobViewModel.ProgressPercent)));
+            progressText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Cut)));
             grid.Children.Add(progressText);
 
             // In the 66-wide column, the 8+8 side margin leaves a 50-wide badge.
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(statusBadge, 6);
             // The background and the text foreground both come from the view model, so the two
             // colours always change together.
-            statusBadge.Bind(Border.BackgroundProperty, new Binding(nameof(JobViewModel.StatusBackground)));
+            statusBadge.Bind(Border.BackgroundProperty, new Binding(nameof(UnivMatchVM.VerdictBg)));
 
             var statusText = new TextBlock
             {
@@ -97,8 +97,8 @@ public partial class MainWindow : Window
                 FontWeight = FontWeight.Bold,
                 TextAlignment = TextAlignment.Center
             };
-            statusText.Bind(TextBlock.TextProperty, new Binding(nameof(JobViewModel.StatusText)));
-            statusText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(JobViewModel.StatusForeground)));
+            statusText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Verdict)));
+            statusText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(UnivMatchVM.VerdictFg)));
             statusBadge.Child = statusText;
             grid.Children.Add(statusBadge);
 
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Builds the line for one log entry, bound to a LogEntryViewModel.
+        /// Builds one key/value line, bound to a KVVM.
         /// </summary>
         public static object Build_30(System.IServiceProvider param)
         {
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
             {
                 Width = 96
             };
-            nodeTypeText.Bind(TextBlock.TextProperty, new Binding(nameof(LogEntryViewModel.NodeType)));
+            nodeTypeText.Bind(TextBlock.TextProperty, new Binding(nameof(KVVM.K)));
             nodeTypeText.Classes.Add("muted");
             dockPanel.Children.Add(nodeTypeText);
 
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
                 FontSize = 13,
                 TextWrapping = TextWrapping.Wrap
             };
-            messageText.Bind(TextBlock.TextProperty, new Binding(nameof(LogEntryViewModel.Message)));
+            messageText.Bind(TextBlock.TextProperty, new Binding(nameof(KVVM.V)));
             dockPanel.Children.Add(messageText);
 
             return dockPanel;
