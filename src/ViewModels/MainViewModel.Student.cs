@@ -106,7 +106,8 @@ public partial class MainViewModel
         if (HasUnivMatch) UnivMatchLabel = BuildMatchLabel(hope!, isHope: true);
         _hopeGuideField = hope is null ? "6월 진로희망 없음" : $"진로희망 '{hope}'";
         using (var db = Program.OpenDb())
-            _hopeGuides = hope is null ? [] : new StudentService(db).SearchGuidesAsync(hope, 8).GetAwaiter().GetResult()
+            // The unit the match found ("물리치료학과" for "물리치료사") names the guides better than the hope itself.
+            _hopeGuides = hope is null ? [] : new StudentService(db).SearchGuidesAsync(UnivMatches.FirstOrDefault()?.Unit ?? hope, 8).GetAwaiter().GetResult()
                 .Select(g => new GuideVM(g.University, g.Unit, g.Major, g.Core, g.Rec, g.Note)).ToList();
         if (GuideSearch.Trim().Length == 0) { GuideField = _hopeGuideField; Fill(Guide, _hopeGuides); }
 
