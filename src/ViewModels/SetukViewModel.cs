@@ -226,7 +226,10 @@ public partial class SetukViewModel : ViewModelBase
         foreach (var b in bundles) Bundles.Add(b);
         // If selectId is null or no longer present, the first item is chosen. An empty list leaves
         // SelectedBundle null, and OnSelectedBundleChanged then returns early.
+        // The re-selection clears BundleMsg as a user's pick does, so the caller's result is put back.
+        var msg = BundleMsg;
         SelectedBundle = bundles.FirstOrDefault(b => b.Id == selectId) ?? bundles.FirstOrDefault();
+        BundleMsg = msg;
     }
 
     /// <summary>항목이 바뀌면 그 칸 수·제한을 반영하고 본문을 다시 불러온다.</summary>

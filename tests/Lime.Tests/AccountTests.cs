@@ -24,7 +24,12 @@ public sealed class StandInServer : IDisposable
     }
 }
 
-public class AccountTests : IClassFixture<StandInServer>
+/// <summary>Tests that point LIME_SERVER at the one stand-in run one after another.</summary>
+[CollectionDefinition("server", DisableParallelization = true)]
+public class ServerCollection : ICollectionFixture<StandInServer> { }
+
+[Collection("server")]
+public class AccountTests
 {
     readonly StandInServer _srv;
 
