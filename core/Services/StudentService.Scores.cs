@@ -31,7 +31,8 @@ public partial class StudentService
     {
         var st = Need(sid);
         if (!_db.Exams.Any(e => e.Id == examId)) throw new InvalidOperationException("시험 회차를 찾을 수 없어요");
-        var list = cells.Where(c => c.Subject.Trim().Length > 0).GroupBy(c => c.Subject.Trim()).Select(g => g.Last() with { Subject = g.Key }).ToList();
+        // A subject whose values were all cleared counts as removed, as the score window tells the user.
+        var list = cells.Where(c => c.Subject.Trim().Length > 0 && (c.Value, c.Grade5, c.Grade9, c.Rank, c.Percentile) != default).GroupBy(c => c.Subject.Trim()).Select(g => g.Last() with { Subject = g.Key }).ToList();
         foreach (var c in list)
         {
             if (c.Grade5 is < 1 or > 5) throw new InvalidOperationException($"{c.Subject}: 등급(5)은 1~5 사이여야 해요");

@@ -36,7 +36,7 @@ public partial class SetukViewModel
         NeisMissing.Clear();
         foreach (var r in rows)
         {
-            ExportLines.Add($"{r.Grade}학년 · {r.Ref} {r.Name} — {VerdictLabel(r.Verdict)}");
+            ExportLines.Add($"{r.Grade}학년 · {r.Ref} {r.Name} — {(r.Verdict == ExportVerdict.Ok ? "✓ 기입" : VerdictLabel(r.Verdict))}");
             // A row with no matching student has nowhere to jump to.
             if (r.Verdict is not (ExportVerdict.Ok or ExportVerdict.NoStudent) && ParseSid(r.Grade, r.Ref) is int sid)
                 NeisMissing.Add(new MissVM($"{r.Ref} {r.Name} {VerdictLabel(r.Verdict)}", sid));

@@ -62,6 +62,7 @@ public class StudentTests
         Assert.Equal((3, 0), await svc.UpsertScoresAsync(10101, exam, [G5("국어", 2), G5("수학", 3), G5("영어", 1)]));
         Assert.Equal((2, 1), await svc.UpsertScoresAsync(10101, exam, [G5("국어", 4), G5("영어", 1)]));
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.UpsertScoresAsync(10101, exam, [G5("국어", 6)]));
+        Assert.Equal((2, 0), await svc.UpsertScoresAsync(10101, exam, [G5("국어", 4), G5("영어", 1), new("수학", null, null, null, null, null)]));
 
         using var db2 = v.Open();
         var saved = await new StudentService(db2).GetScoreInputsAsync(10101, exam);
