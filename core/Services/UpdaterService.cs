@@ -44,8 +44,8 @@ public static class UpdaterService
         r.EnsureSuccessStatusCode();
         long total = r.Content.Headers.ContentLength ?? 0, done = 0;
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        await using (var src = await r.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-        await using (var dst = File.Create(path))
+        using (var src = await r.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+        using (var dst = File.Create(path))
         {
             var buf = new byte[81920];
             for (int n; (n = await src.ReadAsync(buf, ct).ConfigureAwait(false)) > 0;)

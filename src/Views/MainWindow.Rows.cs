@@ -354,7 +354,7 @@ public partial class MainWindow
             var cells = new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Cells"),
-                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildHorizontalItemsPanel()),
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildHorizontalItemsPanel()),
                 ItemTemplate = new FuncDataTemplate<CellVM>((_, _) => root?.BuildStatusTile() ?? new TextBlock()),
             };
             row.Children.Add(cells);
