@@ -20,7 +20,7 @@ public static class SeedData
     public static async Task SeedAsync(LimeDbContext db)
     {
         if (await db.Students.AnyAsync().ConfigureAwait(false)) return;
-        await using var tx = await db.Database.BeginTransactionAsync().ConfigureAwait(false);
+        using var tx = await db.Database.BeginTransactionAsync().ConfigureAwait(false);
         var y = 2025;
         var studs = Enumerable.Range(0, 24).Select(i => new Student
         {
