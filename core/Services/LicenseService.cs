@@ -43,6 +43,7 @@ public static class LicenseService
         var s = await r.Content.ReadFromJsonAsync<Saved>(Json).ConfigureAwait(false)
             ?? throw new HttpRequestException("서버 응답을 읽을 수 없습니다");
         s = s with { Email = s.Email ?? email, Tier = s.Tier ?? "free", CheckedAt = DateTime.UtcNow };
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dbPath))!); // 첫 실행: 보관함 폴더가 아직 없을 수 있다
         File.WriteAllText(SidePath(dbPath), JsonSerializer.Serialize(s, Json));
         return Current = ToStatus(s);
     }

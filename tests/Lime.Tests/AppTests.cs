@@ -47,7 +47,7 @@ public class AppTests
     public async Task First_run_setup_then_unlock_counts_a_wrong_password_and_change_rekeys_vault_and_account()
     {
         using var v = new TestVault();
-        Program.DbPath = Temp(v, "new.db");
+        Program.DbPath = Temp(v, Path.Combine("new", "lime.db")); // a data folder that does not exist yet
         Program.SessionPassword = null;
         string email = $"{Guid.NewGuid():N}@school.kr";
         var setup = new LoginViewModel { Email = email, Password = "password-1", Confirm = "password-1", SeedDemo = false, Name = "이수진" };
