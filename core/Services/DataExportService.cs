@@ -14,9 +14,9 @@ public class DataExportService(LimeDbContext db)
     public Task<DataExportResult> ExportStudentAsync(int sid, string outPath) =>
         Export(db.Students.AsNoTracking().Where(s => s.Sid == sid).ToList(), "학생을 찾을 수 없습니다", outPath);
 
-    /// <summary>반 번호가 classNo인 학생들(학년 무관 — 호출부가 반 번호만 넘긴다).</summary>
-    public Task<DataExportResult> ExportClassAsync(int classNo, string outPath) =>
-        Export(db.Students.AsNoTracking().Where(s => s.ClassNo == classNo).OrderBy(s => s.Sid).ToList(), $"{classNo}반 학생이 없습니다", outPath);
+    /// <summary>grade학년 classNo반 학생들.</summary>
+    public Task<DataExportResult> ExportClassAsync(int grade, int classNo, string outPath) =>
+        Export(db.Students.AsNoTracking().Where(s => s.Grade == grade && s.ClassNo == classNo).OrderBy(s => s.Sid).ToList(), $"{classNo}반 학생이 없습니다", outPath);
 
     Task<DataExportResult> Export(List<Student> students, string none, string outPath)
     {

@@ -13,7 +13,7 @@ public class ImportService(LimeDbContext db)
 {
     readonly Dictionary<int, Student> _students = [];
     readonly Dictionary<(int, string), Exam> _exams = [];
-    readonly HashSet<int> _named = [], _career = [];
+    readonly HashSet<int> _named = [], _career = [], _nameFromStudentSheet = [];
     int _scores, _parts, _counsel, _enrolls, _newExams;
     DateTime _now;
 
@@ -52,7 +52,9 @@ public class ImportService(LimeDbContext db)
             db.Students.Add(st = new Student { Sid = sid, Grade = sid / 10000, ClassNo = sid / 100 % 100, Num = sid % 100 });
             _students[sid] = st;
         }
-        if (name.Length > 0) st.Name = name;
+        // The 학생 sheet is read first; its name is not overwritten by the other sheets' 이름 columns.
+        if (name.Length > 0 && (kind == "학생" || !_nameFromStudentSheet.Contains(sid))) st.Name = name;
+        if (name.Length > 0 && kind == "학생") _nameFromStudentSheet.Add(sid);
         if (name.Length > 0 || kind == "학생") _named.Add(sid);
         st.Status = Nul(r["학적"]) ?? st.Status;
         st.MidRank = Nul(r["중학교 내신"]) ?? st.MidRank;

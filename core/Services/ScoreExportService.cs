@@ -11,10 +11,10 @@ public class ScoreExportService(LimeDbContext db)
 {
     public static string DefaultFileName(int grade, int classNo) => $"{grade}학년{classNo}반_성적.xlsx";
 
-    /// <summary>반 번호가 classNo인 학생들(학년 무관 — 호출부가 반 번호만 넘긴다).</summary>
-    public Task<ScoreExportResult> ExportAsync(int classNo, string outPath)
+    /// <summary>grade학년 classNo반 학생들.</summary>
+    public Task<ScoreExportResult> ExportAsync(int grade, int classNo, string outPath)
     {
-        var students = db.Students.AsNoTracking().Where(s => s.ClassNo == classNo).OrderBy(s => s.Sid).ToList();
+        var students = db.Students.AsNoTracking().Where(s => s.Grade == grade && s.ClassNo == classNo).OrderBy(s => s.Sid).ToList();
         if (students.Count == 0) throw new InvalidOperationException($"{classNo}반 학생이 없습니다");
         var ids = students.Select(s => s.Id).ToList();
         var scores = db.Scores.AsNoTracking().Where(s => ids.Contains(s.StudentId)).OrderBy(s => s.Id).ToList();

@@ -30,7 +30,7 @@ public partial class StudentService
     public Task<(int upserted, int deleted)> UpsertScoresAsync(int sid, int examId, List<ScoreCellInput> cells) => Run(() =>
     {
         var st = Need(sid);
-        if (!_db.Exams.Any(e => e.Id == examId)) throw new InvalidOperationException("시험 회차를 찾을 수 없어요");
+        var type = _db.Exams.Where(e => e.Id == examId).Select(e => e.Type).FirstOrDefault() ?? throw new InvalidOperationException("시험 회차를 찾을 수 없어요");
         // A subject whose values were all cleared counts as removed, as the score window tells the user.
         var list = cells.Where(c => c.Subject.Trim().Length > 0 && (c.Value, c.Grade5, c.Grade9, c.Rank, c.Percentile) != default).GroupBy(c => c.Subject.Trim()).Select(g => g.Last() with { Subject = g.Key }).ToList();
         foreach (var c in list)
@@ -45,7 +45,10 @@ public partial class StudentService
         {
             var s = saved.FirstOrDefault(x => x.Subject == c.Subject);
             if (s == null) _db.Scores.Add(s = new Score { StudentId = st.Id, ExamId = examId, Subject = c.Subject });
-            (s.Value, s.Grade5, s.Grade9, s.Rank, s.Percentile) = (c.Value, c.Grade5, c.Grade9, c.Rank, c.Percentile);
+            s.Value = c.Value;
+            // The score window edits one pair per exam kind; the other pair keeps its stored values.
+            if (type == "모의") (s.Grade9, s.Percentile) = (c.Grade9, c.Percentile);
+            else (s.Grade5, s.Rank) = (c.Grade5, c.Rank);
         }
         var gone = saved.Where(s => list.All(c => c.Subject != s.Subject)).ToList();
         _db.Scores.RemoveRange(gone);

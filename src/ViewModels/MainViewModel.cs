@@ -266,6 +266,7 @@ public partial class MainViewModel : ViewModelBase
         // has students, and that change triggers OnGradeNoChanged to reload classes and the
         // roster.
         if (gs.Count > 0 && !gs.Contains(GradeNo)) { GradeNo = gs[0]; }
+        OnPropertyChanged(nameof(GradeNo)); // a rebuilt list left the picker blank: show the grade again
         SyncClassesForGrade();
     }
 
@@ -276,6 +277,7 @@ public partial class MainViewModel : ViewModelBase
         // Falls back to the first class of the grade when the current class no longer has
         // students, and that change triggers a roster reload.
         if (cs.Count > 0 && !cs.Contains(ClassNo)) { ClassNo = cs[0]; }
+        OnPropertyChanged(nameof(ClassNo));
     }
 
     private static void Sync(ObservableCollection<int> target, List<int> values)
@@ -356,7 +358,7 @@ public partial class MainViewModel : ViewModelBase
         try
         {
             using var db = Program.OpenDb();
-            var r = new ScoreExportService(db).ExportAsync(ClassNo, outPath).GetAwaiter().GetResult();
+            var r = new ScoreExportService(db).ExportAsync(GradeNo, ClassNo, outPath).GetAwaiter().GetResult();
             ScoreExportResultText = $"✓ {ClassNo}반 {r.Students}명 · 회차 시트 {r.Sheets}개 → {r.OutPath}";
         }
         catch (Exception ex) { ScoreExportResultText = "성적 내려받기 실패: " + ex.Message; }
@@ -379,7 +381,7 @@ public partial class MainViewModel : ViewModelBase
         try
         {
             using var db = Program.OpenDb();
-            var r = new DataExportService(db).ExportClassAsync(ClassNo, outPath).GetAwaiter().GetResult();
+            var r = new DataExportService(db).ExportClassAsync(GradeNo, ClassNo, outPath).GetAwaiter().GetResult();
             ScoreExportResultText = $"✓ {ClassNo}반 전체 {r.Students}명 (시트 {r.Sheets}개) → {r.OutPath}";
         }
         catch (Exception ex) { ScoreExportResultText = "반 전체 내려받기 실패: " + ex.Message; }
@@ -533,7 +535,11 @@ public partial class MainViewModel : ViewModelBase
     private static string Truncate(string s, int len) => s.Length > len ? s[..len] + "…" : s;
 
     /// <summary>홈 화면 카드 클릭 → 해당 학생 열기</summary>
-    public void OpenStudent(int sid) => LoadStudent(sid);
+    public void OpenStudent(int sid)
+    {
+        SelectBySid(sid);
+        if (_currentSid != sid) { LoadStudent(sid); }
+    }
 
     /// <summary>지금 보는 학생 번호</summary>
     public int CurrentSid => _currentSid;

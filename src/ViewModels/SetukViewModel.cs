@@ -305,9 +305,9 @@ public partial class SetukViewModel : ViewModelBase
     {
         if (SelectedBundle is null || _sid == 0 || !_owner.IsWritable) return;
         using var db = Program.OpenDb();
-        // Blank titles are dropped before the dictionary is built. Two fields with the same title
-        // would make ToDictionary throw.
-        var fields = Fields.Where(f => f.Title.Trim().Length > 0).ToDictionary(f => f.Title, f => f.Value);
+        // Blank titles are dropped before the dictionary is built. Of two fields with the same
+        // title only the first is kept, as the dictionary holds one value per title.
+        var fields = Fields.Where(f => f.Title.Trim().Length > 0).DistinctBy(f => f.Title).ToDictionary(f => f.Title, f => f.Value);
         var docs = new DocService(db);
         docs.SaveDocAsync(_sid, SelectedBundle.Id, Body, fields).GetAwaiter().GetResult();
         var titles = Fields.Select(f => f.Title.Trim()).Where(t => t.Length > 0).ToList();

@@ -119,10 +119,10 @@ public partial class MainWindow : Window
             null,
             vm.HasStudents ? vm.ClassNo : null,
             vm.HasStudents ? vm.GradeNo : null);
-        var win = new StudentEditWindow(vmEdit);
         // The saved id comes from the dialog, not from CurrentSid, because a newly added student
         // has no id until saving succeeds.
         vmEdit.Succeeded += s => savedSid = s;
+        var win = new StudentEditWindow(vmEdit);
         await win.ShowDialog(this);
         if (savedSid is { } id) vm.RefreshStudent(id);
     }
@@ -132,8 +132,8 @@ public partial class MainWindow : Window
         if (DataContext is not MainViewModel vm || vm.CurrentSid == 0) return;
         int? savedSid = null;
         var vmEdit = new StudentEditViewModel(vm.CurrentSid, null, null);
-        var win = new StudentEditWindow(vmEdit);
         vmEdit.Succeeded += s => savedSid = s;
+        var win = new StudentEditWindow(vmEdit);
         await win.ShowDialog(this);
         if (savedSid is { } id) vm.RefreshStudent(id);
     }

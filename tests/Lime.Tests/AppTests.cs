@@ -3,7 +3,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using ClosedXML.Excel;
 using Lime.App;
 using Lime.App.Controls;
@@ -113,6 +115,20 @@ public class AppTests
         vm.MoveCommand.Execute("prev");
         Assert.Equal(vm.Roster[^1].Sid, vm.CurrentSid);
         Assert.StartsWith("상담 ", vm.Progress);
+
+        // A new grade rebuilds the grade list, and a grade with other classes the class list: the pickers show the current values again.
+        var w = new MainWindow { DataContext = vm };
+        w.Show();
+        new StudentEditViewModel(null, 1, 2) { Num = "1", Name = "새학생" }.SaveCommand.Execute(null);
+        vm.RefreshStudent(vm.CurrentSid);
+        var pickers = w.GetVisualDescendants().OfType<ComboBox>().Take(2).ToList();
+        int?[] Shown() { Dispatcher.UIThread.RunJobs(); return [.. pickers.Select(c => (int?)c.SelectedItem)]; }
+        Assert.Equal([1, 2], Shown());
+        vm.ClassNo = 1;
+        vm.GradeNo = 2;
+        Assert.Equal([2, 1], Shown());
+        Assert.DoesNotContain(pickers, DataValidationErrors.GetHasErrors);
+        w.Close();
     }
 
     [AvaloniaFact]
@@ -175,6 +191,19 @@ public class AppTests
         var vm = new MainViewModel();
         vm.RefreshStudent(10121);
         Assert.Equal(("새학생", true), (vm.SName, vm.HasPhoto));
+
+        // Through the main window's button and dialog, the main window shows the new student at once.
+        var w = new MainWindow { DataContext = vm };
+        w.Show();
+        w.GetVisualDescendants().OfType<Button>().First(b => b.Content is "+ 학생 등록").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var dialog = (StudentEditViewModel)w.OwnedWindows.Single().DataContext!;
+        (dialog.Num, dialog.Name) = ("22", "창학생");
+        dialog.SaveCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((10122, "창학생"), (vm.CurrentSid, vm.SName));
+        Assert.Contains(vm.Roster, r => r.Sid == 10122);
+        w.Close();
     }
 
     [AvaloniaFact]
@@ -263,11 +292,11 @@ public class AppTests
         Assert.Contains("10307", vm.ImportResultText);
 
         vm.RunScoreExport(Temp(v, "s.xlsx"));
-        Assert.StartsWith("✓ 1반", vm.ScoreExportResultText);
+        Assert.StartsWith("✓ 1반 8명", vm.ScoreExportResultText); // 2학년 1반's student is not in 1학년 1반's files
         vm.RunStudentExport(Temp(v, "st.xlsx"));
         Assert.StartsWith("✓ ", vm.ScoreExportResultText);
         vm.RunClassExport(Temp(v, "c.xlsx"));
-        Assert.StartsWith("✓ 1반 전체", vm.ScoreExportResultText);
+        Assert.StartsWith("✓ 1반 전체 8명", vm.ScoreExportResultText);
         Assert.True(File.Exists(Temp(v, "s.xlsx")) && File.Exists(Temp(v, "st.xlsx")) && File.Exists(Temp(v, "c.xlsx")));
     }
 
@@ -301,7 +330,8 @@ public class AppTests
     public void Setuk_text_is_checked_saved_and_items_managed()
     {
         using var v = Demo();
-        var s = new MainViewModel().Setuk;
+        var vm = new MainViewModel();
+        var s = vm.Setuk;
         s.Body = "“따옴표”가 들어간  본문";
         Assert.Equal(2, s.Warnings.Count);
         s.AddFieldCommand.Execute(null);
@@ -310,6 +340,14 @@ public class AppTests
         s.SaveClearCommand.Execute(null);
         Assert.Equal(["주제"], s.SelectedBundle!.FieldTitles);
         Assert.StartsWith("✓ 작성", s.BundleStudents.Single(b => b.Sid == 10101).StatusText);
+
+        // A student opened from the status list is selected, so save-next moves on from them; two fields titled alike still save.
+        s.OpenStudentCommand.Execute(10203);
+        Assert.Equal((2, 10203, 10203), (vm.ClassNo, vm.SelectedRoster!.Sid, vm.CurrentSid));
+        s.AddFieldCommand.Execute(null);
+        (s.Fields[^1].Title, s.Fields[^1].Value) = ("주제", "과학");
+        s.SaveNextCommand.Execute(null);
+        Assert.Equal(10204, vm.CurrentSid);
         s.DeleteBundleCommand.Execute(null);
         Assert.StartsWith("⚠ 본문이 작성된", s.BundleMsg);
 

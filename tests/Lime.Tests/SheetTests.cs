@@ -115,19 +115,24 @@ public class SheetTests
         var outPath = Path.Combine(v.Dir, DataExportService.ClassFileName(1, 3));
         using (var db = v.Open())
         {
-            var r = await new DataExportService(db).ExportClassAsync(3, outPath);
-            Assert.Equal((2, 3), (r.Students, r.Sheets)); // class 3 of both grades: 학생, 성적, 상담
+            var r = await new DataExportService(db).ExportClassAsync(1, 3, outPath);
+            Assert.Equal((1, 3), (r.Students, r.Sheets)); // 1학년 3반 only: 학생, 성적, 상담
         }
         using (var wb = new XLWorkbook(outPath))
+        {
             Assert.Equal(["학생", "성적", "상담"], wb.Worksheets.Select(w => w.Name));
+            wb.Worksheet("학생").Cell(2, 2).Value = "가람"; // a name changed in the 학생 sheet only
+            wb.Save();
+        }
 
         var again = Import(v, outPath);
-        Assert.Equal((2, 2, 0), (again.StudentsUpserted, again.ScoresUpserted, again.CounselingImported));
+        Assert.Equal((1, 1, 0), (again.StudentsUpserted, again.ScoresUpserted, again.CounselingImported));
         Assert.Empty(again.Skipped);
+        using (var db = v.Open()) Assert.Equal("가람", db.Students.Single(s => s.Sid == 10301).Name);
 
         using var fresh = new TestVault();
         var s = Import(fresh, outPath);
-        Assert.Equal((2, 2, 1), (s.StudentsUpserted, s.ScoresUpserted, s.CounselingImported));
+        Assert.Equal((1, 1, 1), (s.StudentsUpserted, s.ScoresUpserted, s.CounselingImported));
         using var db2 = fresh.Open();
         Assert.Equal(new DateTime(2025, 3, 2, 10, 30, 0), db2.CounselingLogs.Single().CreatedAt);
     }
@@ -150,7 +155,7 @@ public class SheetTests
         Assert.Equal("1학년3반_성적.xlsx", Path.GetFileName(outPath));
         using (var db = v.Open())
         {
-            var r = await new ScoreExportService(db).ExportAsync(3, outPath);
+            var r = await new ScoreExportService(db).ExportAsync(1, 3, outPath);
             Assert.Equal((2, 2), (r.Students, r.Sheets));
         }
         using var book = new XLWorkbook(outPath);

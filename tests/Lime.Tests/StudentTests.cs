@@ -64,9 +64,18 @@ public class StudentTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.UpsertScoresAsync(10101, exam, [G5("국어", 6)]));
         Assert.Equal((2, 0), await svc.UpsertScoresAsync(10101, exam, [G5("국어", 4), G5("영어", 1), new("수학", null, null, null, null, null)]));
 
+        // The window edits one pair per exam kind (지필 5등급·석차, 모의 9등급·백분위); the other pair keeps what was stored.
+        int mock = db.Exams.Single(e => e.Type == "모의").Id;
+        await svc.UpsertScoresAsync(10101, mock, [new("국어", 70, null, 4, null, 88)]);
+        foreach (var s in db.Scores.Where(s => s.Subject == "국어")) (s.Grade5, s.Rank, s.Grade9, s.Percentile) = (5, 9, 9, 1);
+        db.SaveChanges();
+        await svc.UpsertScoresAsync(10101, exam, [G5("국어", 4), G5("영어", 1)]);
+        await svc.UpsertScoresAsync(10101, mock, [new("국어", 70, null, 4, null, 88)]);
+
         using var db2 = v.Open();
-        var saved = await new StudentService(db2).GetScoreInputsAsync(10101, exam);
-        Assert.Equal(["국어:4", "영어:1"], saved.Select(s => $"{s.Subject}:{s.Grade5}"));
+        string Row(StudentService.ScoreCellInput s) => $"{s.Subject}:{s.Grade5}/{s.Rank}/{s.Grade9}/{s.Percentile}";
+        Assert.Equal(["국어:4/3/9/1", "영어:1/3//"], (await new StudentService(db2).GetScoreInputsAsync(10101, exam)).Select(Row));
+        Assert.Equal(["국어:5/9/4/88"], (await new StudentService(db2).GetScoreInputsAsync(10101, mock)).Select(Row));
     }
 
     [Fact]
