@@ -194,10 +194,12 @@ public partial class LoginViewModel : ViewModelBase
         if (Password != Confirm) { Fail("새 비밀번호 확인이 일치하지 않습니다"); return; }
         string cur = Current;
         // The current password is checked against the vault before the server is contacted, so a
-        // wrong one never reaches the account change. Failures here are not counted toward the
-        // unlock delay.
+        // wrong one never reaches the account change. The unlock delay and fail count apply here
+        // as they do when unlocking.
+        int wait = VaultService.NextDelaySeconds(dbPath);
+        if (wait > 0) { Fail($"시도가 너무 잦습니다 — {wait}초 후 다시 시도해주세요"); return; }
         bool ok = await System.Threading.Tasks.Task.Run(() => VaultService.TryOpen(dbPath, cur));
-        if (!ok) { Fail("현재 비밀번호가 맞지 않습니다"); return; }
+        if (!ok) { VaultService.RecordFail(dbPath); Fail("현재 비밀번호가 맞지 않습니다"); return; }
 
         // 저장된 계정이 있으면 서버 계정 비밀번호를 lockstep 변경 — 실패하면 로컬 재암호화로 가지 않는다
         // (계정과 보관함 비밀번호가 어긋나지 않도록, 인터넷 없으면 변경 금지)

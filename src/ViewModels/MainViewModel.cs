@@ -318,7 +318,7 @@ public partial class MainViewModel : ViewModelBase
     {
         try
         {
-            string pw = Program.SessionPassword ?? "BACKUP_FALLBACK_PASSWORD";
+            string pw = Program.SessionPassword ?? throw new InvalidOperationException("잠금 해제 후에 백업할 수 있습니다");
             BackupService.Export(Program.DbPath, pw, outPath);
             // Reopens the written file with the same password to get the counts. A backup that
             // cannot be read back surfaces as a failure here.
@@ -334,12 +334,12 @@ public partial class MainViewModel : ViewModelBase
     {
         try
         {
-            // The restore replaces the database file, so home, roster and selection are all
-            // rebuilt afterwards.
-            var info = BackupService.Restore(backupPath, Program.DbPath, Program.SessionPassword ?? "BACKUP_FALLBACK_PASSWORD");
+            // The restore replaces the database file, so the grade and class lists, home, roster
+            // and selection are all rebuilt afterwards.
+            var info = BackupService.Restore(backupPath, Program.DbPath, Program.SessionPassword ?? throw new InvalidOperationException("잠금 해제 후에 복원할 수 있습니다"));
             using (var db = Program.OpenDb()) { AuditService.Log(db, "복원", Path.GetFileName(backupPath)); }
             BackupResultText = $"✓ 복원 완료 — 학생 {info.Students}명 · 상담 {info.Counseling}건 · 세특 {info.Documents}건 (이전 데이터는 .before-restore로 보존)";
-            LoadHome(); LoadRoster();
+            ReloadGradeClasses(); LoadHome(); LoadRoster();
             if (Roster.Count > 0) { SelectedRoster = Roster[0]; }
         }
         catch (Exception ex) { BackupResultText = "복원 실패: " + ex.Message; }

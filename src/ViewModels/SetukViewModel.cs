@@ -305,9 +305,10 @@ public partial class SetukViewModel : ViewModelBase
     {
         if (SelectedBundle is null || _sid == 0 || !_owner.IsWritable) return;
         using var db = Program.OpenDb();
-        // Blank titles are dropped before the dictionary is built. Of two fields with the same
-        // title only the first is kept, as the dictionary holds one value per title.
-        var fields = Fields.Where(f => f.Title.Trim().Length > 0).DistinctBy(f => f.Title).ToDictionary(f => f.Title, f => f.Value);
+        // Blank titles are dropped before the dictionary is built, and values are keyed by the
+        // trimmed title, as the item's titles are. Of two fields with the same title only the
+        // first is kept, as the dictionary holds one value per title.
+        var fields = Fields.Where(f => f.Title.Trim().Length > 0).DistinctBy(f => f.Title.Trim()).ToDictionary(f => f.Title.Trim(), f => f.Value);
         var docs = new DocService(db);
         docs.SaveDocAsync(_sid, SelectedBundle.Id, Body, fields).GetAwaiter().GetResult();
         var titles = Fields.Select(f => f.Title.Trim()).Where(t => t.Length > 0).ToList();

@@ -25,7 +25,8 @@ public partial class MainWindow : Window
         {
             var now = DateTime.UtcNow;
             // The text is already set above; while idle, the muted styling is reapplied at most
-            // once every 30 seconds. Null means never, so the first idle pass always restyles.
+            // once every 30 seconds. Null means not since the last active pass, so the first idle
+            // pass always restyles.
             if (_lastIdleClockUpdate != null && (now - _lastIdleClockUpdate.Value).TotalSeconds < 30) return;
             _lastIdleClockUpdate = now;
             _clockText.Foreground = (IBrush)this.FindResource("Muted")!;
@@ -35,6 +36,7 @@ public partial class MainWindow : Window
         else
         {
             // Active class: bolder, accented.
+            _lastIdleClockUpdate = null;
             _clockText.Foreground = (IBrush)this.FindResource("Ink")!;
             _clockLabel.Foreground = (IBrush)this.FindResource("Accent")!;
             _clockText.FontWeight = FontWeight.SemiBold;

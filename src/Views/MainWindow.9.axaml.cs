@@ -215,6 +215,7 @@ public partial class MainWindow : Window
         var body = new StackPanel { Spacing = 2 };
         // The reasoning section is left out entirely when BuildReasoningSection returns null.
         if (reasoningSection != null) body.Children.Add(reasoningSection);
+        body.Children.Add(new TextBlock { Text = m.Content, FontSize = 13, TextWrapping = TextWrapping.Wrap, Foreground = FindBrush("TextPrimaryBrush") });
         body.Children.Add(actions);
         body.Children.Add(timestamp);
 
@@ -503,7 +504,7 @@ public partial class MainWindow : Window
             ? $"{_runtimeConfig?.Sandbox.Level ?? ExecutionSandboxLevel.Allow}"
             : "Disabled";
         var approval = _runtimeConfig?.Approval.Mode ?? ApprovalMode.OnRequest;
-        var sandboxInfo = $"{approval}";
+        var sandboxInfo = $"{_runtimeConfig?.Sandbox.Level ?? ExecutionSandboxLevel.Allow}";
 
         var children = new List<Control>();
         children.Add(BuildTelemetryChip("Mode", _conversationService?.CurrentMode.ToString() ?? "Verbose"));

@@ -73,10 +73,13 @@ public class AppTests
 
         var change = new LoginViewModel();
         change.ToggleChangeCommand.Execute(null);
-        (change.Current, change.Password, change.Confirm) = ("password-1", "password-2", "password-2");
+        (change.Current, change.Password, change.Confirm) = ("wrong-pass", "password-2", "password-2");
         change.Succeeded += () => done++;
         await change.SubmitCommand.ExecuteAsync(null);
-        Assert.Equal(3, done);
+        Assert.Equal((2, 1), (done, VaultService.FailCount(Program.DbPath))); // a wrong current password counts as an unlock failure
+        change.Current = "password-1";
+        await change.SubmitCommand.ExecuteAsync(null);
+        Assert.Equal((3, 0), (done, VaultService.FailCount(Program.DbPath)));
         Assert.False(VaultService.TryOpen(Program.DbPath, "password-1"));
         Assert.True(VaultService.TryOpen(Program.DbPath, "password-2"));
         await LicenseService.ConnectAsync(Program.DbPath, email, "password-2");
@@ -318,12 +321,17 @@ public class AppTests
         vm.RunRestore(Temp(v, "b.limebackup"));
         Assert.StartsWith("✓ 복원 완료 — 학생 24명", vm.BackupResultText);
         Assert.True(File.Exists(v.DbPath + ".before-restore"));
+        Assert.Equal((true, 1, 3), (vm.HasStudents, vm.GradeNo, vm.Classes.Count)); // the pickers follow the restored vault
         vm.RestoreDemoCommand.Execute(null);
         Assert.StartsWith("⚠ 학생 자료가 남아 있어", vm.WipeMsg);
         vm.WipeConfirmText = "비우기";
         vm.WipeAllCommand.Execute(null);
         vm.RestoreDemoCommand.Execute(null);
         Assert.Equal((true, 8), (vm.IsDemoData, vm.Roster.Count));
+
+        Program.SessionPassword = null; // no unlocked session: no backup under a built-in password
+        vm.RunBackup(Temp(v, "n.limebackup"));
+        Assert.False(File.Exists(Temp(v, "n.limebackup")));
     }
 
     [AvaloniaFact]
@@ -335,10 +343,11 @@ public class AppTests
         s.Body = "“따옴표”가 들어간  본문";
         Assert.Equal(2, s.Warnings.Count);
         s.AddFieldCommand.Execute(null);
-        s.Fields[0].Title = "주제";
+        s.Fields[0].Title = " 주제 ";
         s.Fields[0].Value = "독서";
         s.SaveClearCommand.Execute(null);
         Assert.Equal(["주제"], s.SelectedBundle!.FieldTitles);
+        Assert.Equal("독서", s.Fields[0].Value); // kept under the trimmed title
         Assert.StartsWith("✓ 작성", s.BundleStudents.Single(b => b.Sid == 10101).StatusText);
 
         // A student opened from the status list is selected, so save-next moves on from them; two fields titled alike still save.
