@@ -11,7 +11,7 @@ namespace Lime.App.Views;
 
 public partial class MainWindow : Window
 {
-    private static Control BuildHorizontalItemsPanel()
+    private static Panel BuildHorizontalItemsPanel()
     {
         return new StackPanel { Orientation = Orientation.Horizontal };
     }
@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     /// This is an instance method because the resource lookup below starts from this window. Each
     /// binding has no source, so it reads from the item the tile's DataContext inherits.
     /// </summary>
-    private Control BuildStatusTile()
+    private Control BuildCellTile()
     {
         var tile = new StackPanel
         {
@@ -28,11 +28,11 @@ public partial class MainWindow : Window
             Spacing = 0
         };
 
-        var captionText = new TextBlock();
-        tile.Children.Add(captionText);
-        captionText.Bind(TextBlock.TextProperty, new Binding("Subject"));
-        captionText.Classes.Add("sub");
-        captionText.TextAlignment = TextAlignment.Center;
+        var subjectText = new TextBlock();
+        tile.Children.Add(subjectText);
+        subjectText.Bind(TextBlock.TextProperty, new Binding("Subject"));
+        subjectText.Classes.Add("sub");
+        subjectText.TextAlignment = TextAlignment.Center;
 
         // This row is centred inside the fixed 96-wide tile.
         var headerRow = new StackPanel
@@ -43,39 +43,39 @@ public partial class MainWindow : Window
         };
         tile.Children.Add(headerRow);
 
-        var connectionText = new TextBlock();
-        headerRow.Children.Add(connectionText);
-        connectionText.Bind(TextBlock.TextProperty, new Binding("Big"));
-        connectionText.FontWeight = FontWeight.Bold;
-        connectionText.FontSize = 15;
+        var bigText = new TextBlock();
+        headerRow.Children.Add(bigText);
+        bigText.Bind(TextBlock.TextProperty, new Binding("Big"));
+        bigText.FontWeight = FontWeight.Bold;
+        bigText.FontSize = 15;
 
-        var modeBadge = new Border();
-        headerRow.Children.Add(modeBadge);
-        modeBadge.Bind(Border.BackgroundProperty, new Binding("BadgeBg"));
-        modeBadge.CornerRadius = new CornerRadius(6);
+        var badge = new Border();
+        headerRow.Children.Add(badge);
+        badge.Bind(Border.BackgroundProperty, new Binding("BadgeBg"));
+        badge.CornerRadius = new CornerRadius(6);
         // The badge gets 6 of horizontal padding and no vertical padding.
-        modeBadge.Padding = new Thickness(6, 0);
-        modeBadge.VerticalAlignment = VerticalAlignment.Center;
+        badge.Padding = new Thickness(6, 0);
+        badge.VerticalAlignment = VerticalAlignment.Center;
 
-        var modeText = new TextBlock();
-        modeBadge.Child = modeText;
-        modeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
-        modeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeFg"));
-        modeText.FontSize = 11;
-        modeText.FontWeight = FontWeight.Bold;
+        var badgeText = new TextBlock();
+        badge.Child = badgeText;
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeFg"));
+        badgeText.FontSize = 11;
+        badgeText.FontWeight = FontWeight.Bold;
 
-        var stateText = new TextBlock();
-        tile.Children.Add(stateText);
-        stateText.Bind(TextBlock.TextProperty, new Binding("Sub"));
-        stateText.FontSize = 12;
+        var subText = new TextBlock();
+        tile.Children.Add(subText);
+        subText.Bind(TextBlock.TextProperty, new Binding("Sub"));
+        subText.FontSize = 12;
         // The brush is looked up once, when the tile is built, so a later theme change does not
-        // recolour it. If "Ink2" is missing or is not a brush, the state line keeps its inherited
+        // recolour it. If "Ink2" is missing or is not a brush, the sub line keeps its inherited
         // foreground.
         if (this.TryFindResource("Ink2", out var ink) && ink is IBrush inkBrush)
         {
-            stateText.Foreground = inkBrush;
+            subText.Foreground = inkBrush;
         }
-        stateText.TextAlignment = TextAlignment.Center;
+        subText.TextAlignment = TextAlignment.Center;
 
         return tile;
     }

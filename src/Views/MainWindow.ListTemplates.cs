@@ -9,7 +9,7 @@ namespace Lime.App.Views;
 
 public partial class MainWindow
 {
-    private FuncDataTemplate<object> CreateCurriculumItemTemplate() =>
+    private FuncDataTemplate<object> CreateNoticeTemplate() =>
         new((_, _) =>
         {
             var panel = new StackPanel
@@ -24,24 +24,24 @@ public partial class MainWindow
             title.FontWeight = FontWeight.SemiBold;
             panel.Children.Add(title);
 
-            var description = new TextBlock();
-            description.Bind(TextBlock.TextProperty, new Binding("Detail"));
-            description.Classes.Add("muted");
-            description.TextWrapping = TextWrapping.Wrap;
-            panel.Children.Add(description);
+            var detail = new TextBlock();
+            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Classes.Add("muted");
+            detail.TextWrapping = TextWrapping.Wrap;
+            panel.Children.Add(detail);
 
-            var importButton = new Button();
-            importButton.Classes.Add("nav");
-            importButton.Bind(ContentControl.ContentProperty, new Binding("ActionLabel"));
-            importButton.FontSize = 11;
-            importButton.Padding = new Thickness(10, 3, 10, 3);
-            importButton.HorizontalAlignment = HorizontalAlignment.Left;
+            var actionButton = new Button();
+            actionButton.Classes.Add("nav");
+            actionButton.Bind(ContentControl.ContentProperty, new Binding("ActionLabel"));
+            actionButton.FontSize = 11;
+            actionButton.Padding = new Thickness(10, 3, 10, 3);
+            actionButton.HorizontalAlignment = HorizontalAlignment.Left;
             // The button is hidden while HasAction is false, and a hidden button takes no layout
             // space.
-            importButton.Bind(Visual.IsVisibleProperty, new Binding("HasAction"));
+            actionButton.Bind(Visual.IsVisibleProperty, new Binding("HasAction"));
             // Every built item subscribes the same window handler.
-            importButton.Click += OnCurriculumImportClick;
-            panel.Children.Add(importButton);
+            actionButton.Click += OnCurriculumImportClick;
+            panel.Children.Add(actionButton);
 
             return panel;
         });
@@ -57,7 +57,7 @@ public partial class MainWindow
             return panel;
         });
 
-    private FuncDataTemplate<object> CreateStatisticTemplate() =>
+    private FuncDataTemplate<object> CreateExamSummaryTemplate() =>
         new((_, _) =>
         {
             var panel = new StackPanel
@@ -66,33 +66,33 @@ public partial class MainWindow
                 Spacing = 4
             };
 
-            var label = new TextBlock();
-            label.Bind(TextBlock.TextProperty, new Binding("Exam"));
-            label.Classes.Add("muted");
-            label.VerticalAlignment = VerticalAlignment.Center;
-            panel.Children.Add(label);
+            var exam = new TextBlock();
+            exam.Bind(TextBlock.TextProperty, new Binding("Exam"));
+            exam.Classes.Add("muted");
+            exam.VerticalAlignment = VerticalAlignment.Center;
+            panel.Children.Add(exam);
 
-            var value = new TextBlock();
-            value.Bind(TextBlock.TextProperty, new Binding("Avg"));
-            value.FontWeight = FontWeight.Bold;
-            value.FontSize = 16;
+            var avg = new TextBlock();
+            avg.Bind(TextBlock.TextProperty, new Binding("Avg"));
+            avg.FontWeight = FontWeight.Bold;
+            avg.FontSize = 16;
             // The accent is read once per built item, not bound, so existing items keep the brush
             // found at build time. With no such resource the default foreground stays. A resource
             // that is not an IBrush sets null.
             if (this.TryFindResource("Accent", out var accent))
             {
-                value.Foreground = accent as IBrush;
+                avg.Foreground = accent as IBrush;
             }
-            value.VerticalAlignment = VerticalAlignment.Center;
-            panel.Children.Add(value);
+            avg.VerticalAlignment = VerticalAlignment.Center;
+            panel.Children.Add(avg);
 
-            var note = new TextBlock();
-            note.Bind(TextBlock.TextProperty, new Binding("Delta"));
-            note.FontSize = 12;
-            note.FontWeight = FontWeight.SemiBold;
-            note.Bind(TextBlock.ForegroundProperty, new Binding("DeltaColor"));
-            note.VerticalAlignment = VerticalAlignment.Center;
-            panel.Children.Add(note);
+            var delta = new TextBlock();
+            delta.Bind(TextBlock.TextProperty, new Binding("Delta"));
+            delta.FontSize = 12;
+            delta.FontWeight = FontWeight.SemiBold;
+            delta.Bind(TextBlock.ForegroundProperty, new Binding("DeltaColor"));
+            delta.VerticalAlignment = VerticalAlignment.Center;
+            panel.Children.Add(delta);
 
             return panel;
         });

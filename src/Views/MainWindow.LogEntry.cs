@@ -15,17 +15,17 @@ namespace Lime.App.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_4
+    private partial class RowBuilders
     {
         /// <summary>
         /// Each call builds a new control tree, so no controls are shared between entries. The
         /// service provider is not used.
         /// </summary>
-        public static object Build_38(IServiceProvider _)
+        public static Control BuildLogEntry(IServiceProvider _)
         {
             // Only the left edge gets a 3-unit border, which gives the coloured stripe. The
             // vertical margin of 2 separates stacked entries.
-            var rootObjectValue = new Border
+            return new Border
             {
                 BorderBrush = new ImmutableSolidColorBrush(4287018735U),
                 BorderThickness = new Thickness(3.0, 0.0, 0.0, 0.0),
@@ -110,14 +110,13 @@ public partial class MainWindow : Window
                     },
                 },
             };
-            return rootObjectValue;
         }
-        public static object Build_39(IServiceProvider _)
+        public static Control BuildVersionLine(IServiceProvider _)
         {
             // These runs join into one line. For example, AppVersion "1.2", CommitDate "d",
             // CommitHash "abc", SourceLabel "s" and LocalLabel "l" give "[1.2] d (abcB) s/l". The
             // literal runs always show, even when a bound value is empty.
-            var rootObjectValue = new TextBlock
+            return new TextBlock
             {
                 Inlines =
                 {
@@ -164,15 +163,11 @@ public partial class MainWindow : Window
                     },
                 },
             };
-            return rootObjectValue;
         }
-        public static object Build_40(IServiceProvider _)
+        public static Panel BuildWrapPanel(IServiceProvider _)
         {
             // Items flow onto a new row once the available width runs out.
-            var rootObjectValue = new WrapPanel
-            {
-            };
-            return rootObjectValue;
+            return new WrapPanel();
         }
     }
 }

@@ -7,12 +7,12 @@ namespace Lime.App.Views;
 
 public partial class MainWindow : Window
 {
-    private static class StatusRowTemplate
+    private static class MajorRowTemplate
     {
         internal static Control Build()
         {
             // Fixed columns total 550 px (150+104+180+66+50) and the star column gets the rest, so
-            // an 800 px row leaves 250 px for the status message, and narrower rows shrink it
+            // an 800 px row leaves 250 px for the jobs text, and narrower rows shrink it
             // first.
             var grid = new Grid
             {
@@ -28,23 +28,23 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0, 1, 0, 1)
             };
 
-            var title = AddCell(grid, 0, "University");
-            title.FontWeight = FontWeight.SemiBold;
-            title.TextTrimming = TextTrimming.CharacterEllipsis;
+            var university = AddCell(grid, 0, "University");
+            university.FontWeight = FontWeight.SemiBold;
+            university.TextTrimming = TextTrimming.CharacterEllipsis;
 
             AddCell(grid, 1, "Sido", "Muted");
 
-            var detail = AddCell(grid, 2, "Major");
-            detail.TextTrimming = TextTrimming.CharacterEllipsis;
+            var major = AddCell(grid, 2, "Major");
+            major.TextTrimming = TextTrimming.CharacterEllipsis;
 
             AddCell(grid, 3, "Field", "Ink2");
 
-            var status = AddCell(grid, 4, "Jobs", "Ink2");
-            status.FontSize = 12;
-            status.TextTrimming = TextTrimming.CharacterEllipsis;
+            var jobs = AddCell(grid, 4, "Jobs", "Ink2");
+            jobs.FontSize = 12;
+            jobs.TextTrimming = TextTrimming.CharacterEllipsis;
 
-            var count = AddCell(grid, 5, "Quota");
-            count.TextAlignment = TextAlignment.Center;
+            var quota = AddCell(grid, 5, "Quota");
+            quota.TextAlignment = TextAlignment.Center;
 
             return grid;
         }

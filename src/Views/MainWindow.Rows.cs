@@ -27,20 +27,20 @@ public partial class MainWindow
     private void SetupTemplates()
     {
         var services = new RootProvider(this);
-        Resources["CellTile"] = new FuncDataTemplate<CellVM>((_, _) => BuildStatusTile());
+        Resources["CellTile"] = new FuncDataTemplate<CellVM>((_, _) => BuildCellTile());
         HomeUncounseledList.ItemTemplate = HomeDropsList.ItemTemplate = new FuncDataTemplate<HomeItemVM>((_, _) => BuildWarningItem());
-        HomeBundlesList.ItemTemplate = new FuncDataTemplate<BundleProgVM>((_, _) => BuildUsageRow());
+        HomeBundlesList.ItemTemplate = new FuncDataTemplate<BundleProgVM>((_, _) => BuildBundleProgressRow());
         HomeRecentList.ItemTemplate = ActivityLineTemplate;
-        HomeNoticesList.ItemTemplate = CreateCurriculumItemTemplate();
+        HomeNoticesList.ItemTemplate = CreateNoticeTemplate();
         JipilSummaryList.ItemsPanel = CreateWideHorizontalItemsPanel();
-        JipilSummaryList.ItemTemplate = CreateStatisticTemplate();
+        JipilSummaryList.ItemTemplate = CreateExamSummaryTemplate();
         foreach (var captions in new[] { JipilHeaderList, MockHeaderList, NaesinHeaderList })
         {
             captions.ItemsPanel = CreateHorizontalItemsPanel();
             captions.ItemTemplate = CreateColumnCaptionTemplate();
         }
-        MockRowsList.ItemTemplate = new FuncDataTemplate<MockRowVM>((_, _) => (Control)XamlClosure_4.Build_26(services));
-        CareerList.ItemTemplate = new FuncDataTemplate<KVVM>((_, _) => (Control)XamlClosure_4.Build_30(services));
+        MockRowsList.ItemTemplate = new FuncDataTemplate<MockRowVM>((_, _) => RowBuilders.BuildMockRow(services));
+        CareerList.ItemTemplate = new FuncDataTemplate<KVVM>((_, _) => RowBuilders.BuildKeyValueLine(services));
         LifeList.ItemTemplate = new FuncDataTemplate<KVVM>((_, _) => BuildDetailRow());
         ActsList.ItemTemplate = DetailRowTemplate;
         foreach (var chips in new[] { Enroll1List, Enroll2List })
@@ -48,10 +48,10 @@ public partial class MainWindow
             chips.ItemsPanel = ChipPanelTemplate;
             chips.ItemTemplate = ChipTemplate;
         }
-        LogsList.ItemTemplate = new FuncDataTemplate<LogVM>((_, _) => (Control)XamlClosure_4.Build_38(services));
-        UnivMatchesList.ItemTemplate = new FuncDataTemplate<UnivMatchVM>((_, _) => (Control)XamlClosure_4.Build_29(services));
-        MajorsList.ItemTemplate = new FuncDataTemplate<MajorRowVM>((_, _) => StatusRowTemplate.Build());
-        RelatedList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_4.Build_40(services));
+        LogsList.ItemTemplate = new FuncDataTemplate<LogVM>((_, _) => RowBuilders.BuildLogEntry(services));
+        UnivMatchesList.ItemTemplate = new FuncDataTemplate<UnivMatchVM>((_, _) => RowBuilders.BuildUnivMatchRow(services));
+        MajorsList.ItemTemplate = new FuncDataTemplate<MajorRowVM>((_, _) => MajorRowTemplate.Build());
+        RelatedList.ItemsPanel = new FuncTemplate<Panel?>(() => RowBuilders.BuildWrapPanel(services));
     }
 
     private static readonly FuncDataTemplate<object> ActivityLineTemplate = new((_, _) =>
@@ -60,7 +60,7 @@ public partial class MainWindow
         // remaining space. That keeps the time pinned right while the text wraps.
         var time = new TextBlock
         {
-            VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             [!TextBlock.TextProperty] = new Binding("When")
         };
         time.Classes.Add("sub");
@@ -176,7 +176,7 @@ public partial class MainWindow
         return button;
     }
 
-    private Control BuildUsageRow()
+    private Control BuildBundleProgressRow()
     {
         var row = new DockPanel
         {
@@ -250,10 +250,10 @@ public partial class MainWindow
         return row;
     }
 
-    private partial class XamlClosure_4
+    private partial class RowBuilders
     {
         // 점수 요약 행: 라벨 + 수정 버튼 | 2합/3합/4합/평균백분위/변화 | 총점 | 셀 목록
-        public static object Build_26(IServiceProvider services)
+        public static Control BuildMockRow(IServiceProvider services)
         {
             // The root window is found through the service provider so its brushes and click
             // handler can be reused. It is null when the root is not a MainWindow.
@@ -317,11 +317,11 @@ public partial class MainWindow
 
             stats.Children.Add(StatColumn(56, "평균백분위", StatValue("Pct")));
 
-            var delta = StatValue("Change");
-            // Delta takes its colour from the DeltaBrush binding, unlike the sums, which use the
+            var change = StatValue("Change");
+            // The change takes its colour from the ChangeColor binding, unlike the sums, which use the
             // fixed Accent brush.
-            delta[!TextBlock.ForegroundProperty] = new Binding("ChangeColor");
-            stats.Children.Add(StatColumn(44, "변화", delta));
+            change[!TextBlock.ForegroundProperty] = new Binding("ChangeColor");
+            stats.Children.Add(StatColumn(44, "변화", change));
             row.Children.Add(stats);
 
             var totalStack = new StackPanel
@@ -350,12 +350,12 @@ public partial class MainWindow
             totalStack.Children.Add(totalSub);
             row.Children.Add(totalStack);
 
-            // Each cell is a status tile against a CellVM, inside a horizontal panel.
+            // Each cell is a tile against a CellVM, inside a horizontal panel.
             var cells = new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Cells"),
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildHorizontalItemsPanel()),
-                ItemTemplate = new FuncDataTemplate<CellVM>((_, _) => root?.BuildStatusTile() ?? new TextBlock()),
+                ItemsPanel = new FuncTemplate<Panel?>(() => BuildHorizontalItemsPanel()),
+                ItemTemplate = new FuncDataTemplate<CellVM>((_, _) => root?.BuildCellTile() ?? new TextBlock()),
             };
             row.Children.Add(cells);
 

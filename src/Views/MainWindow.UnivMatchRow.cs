@@ -9,13 +9,13 @@ namespace Lime.App.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_4
+    private partial class RowBuilders
     {
         /// <summary>
         /// Builds the row for one admission match. The bindings have no source, so they resolve against the
         /// row's DataContext, which is expected to be a UnivMatchVM.
         /// </summary>
-        public static object Build_29(System.IServiceProvider param)
+        public static Control BuildUnivMatchRow(System.IServiceProvider param)
         {
             // Only the track column (*) stretches. The other six widths are fixed so the
             // columns line up across rows.
@@ -25,82 +25,82 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0, 1, 0, 1)
             };
 
-            var idText = new TextBlock
+            var univText = new TextBlock
             {
                 FontWeight = FontWeight.SemiBold,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            Grid.SetColumn(idText, 0);
-            idText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Univ)));
-            grid.Children.Add(idText);
+            Grid.SetColumn(univText, 0);
+            univText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Univ)));
+            grid.Children.Add(univText);
 
-            var schedulerText = new TextBlock
+            var unitText = new TextBlock
             {
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            Grid.SetColumn(schedulerText, 1);
-            schedulerText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Unit)));
-            grid.Children.Add(schedulerText);
+            Grid.SetColumn(unitText, 1);
+            unitText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Unit)));
+            grid.Children.Add(unitText);
 
-            var parametersText = new TextBlock
+            var trackText = new TextBlock
             {
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            Grid.SetColumn(parametersText, 2);
+            Grid.SetColumn(trackText, 2);
             // The brush is looked up by resource key, so it follows later changes to that
             // resource. The lookup only resolves once the row is in a tree that defines "Ink2".
-            parametersText.Bind(TextBlock.ForegroundProperty, parametersText.GetResourceObservable("Ink2"));
-            parametersText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Track)));
-            grid.Children.Add(parametersText);
+            trackText.Bind(TextBlock.ForegroundProperty, trackText.GetResourceObservable("Ink2"));
+            trackText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Track)));
+            grid.Children.Add(trackText);
 
-            var completedText = new TextBlock
+            var ratioText = new TextBlock
             {
                 TextAlignment = TextAlignment.Center
             };
-            Grid.SetColumn(completedText, 3);
-            completedText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Ratio)));
-            grid.Children.Add(completedText);
+            Grid.SetColumn(ratioText, 3);
+            ratioText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Ratio)));
+            grid.Children.Add(ratioText);
 
-            var failedText = new TextBlock
+            var avgText = new TextBlock
             {
                 TextAlignment = TextAlignment.Center
             };
-            Grid.SetColumn(failedText, 4);
-            failedText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Avg)));
-            grid.Children.Add(failedText);
+            Grid.SetColumn(avgText, 4);
+            avgText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Avg)));
+            grid.Children.Add(avgText);
 
-            var progressText = new TextBlock
+            var cutText = new TextBlock
             {
                 FontWeight = FontWeight.Bold,
                 TextAlignment = TextAlignment.Center
             };
-            Grid.SetColumn(progressText, 5);
-            progressText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Cut)));
-            grid.Children.Add(progressText);
+            Grid.SetColumn(cutText, 5);
+            cutText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Cut)));
+            grid.Children.Add(cutText);
 
             // In the 66-wide column, the 8+8 side margin leaves a 50-wide badge.
-            var statusBadge = new Border
+            var verdictBadge = new Border
             {
                 CornerRadius = new CornerRadius(9),
                 Padding = new Thickness(0, 1, 0, 1),
                 Margin = new Thickness(8, 0, 8, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(statusBadge, 6);
+            Grid.SetColumn(verdictBadge, 6);
             // The background and the text foreground both come from the view model, so the two
             // colours always change together.
-            statusBadge.Bind(Border.BackgroundProperty, new Binding(nameof(UnivMatchVM.VerdictBg)));
+            verdictBadge.Bind(Border.BackgroundProperty, new Binding(nameof(UnivMatchVM.VerdictBg)));
 
-            var statusText = new TextBlock
+            var verdictText = new TextBlock
             {
                 FontSize = 11,
                 FontWeight = FontWeight.Bold,
                 TextAlignment = TextAlignment.Center
             };
-            statusText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Verdict)));
-            statusText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(UnivMatchVM.VerdictFg)));
-            statusBadge.Child = statusText;
-            grid.Children.Add(statusBadge);
+            verdictText.Bind(TextBlock.TextProperty, new Binding(nameof(UnivMatchVM.Verdict)));
+            verdictText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(UnivMatchVM.VerdictFg)));
+            verdictBadge.Child = verdictText;
+            grid.Children.Add(verdictBadge);
 
             return grid;
         }
@@ -108,31 +108,31 @@ public partial class MainWindow : Window
         /// <summary>
         /// Builds one key/value line, bound to a KVVM.
         /// </summary>
-        public static object Build_30(System.IServiceProvider param)
+        public static Control BuildKeyValueLine(System.IServiceProvider param)
         {
             var dockPanel = new DockPanel
             {
                 Margin = new Thickness(0, 1, 0, 1)
             };
 
-            // The fixed width keeps messages aligned from row to row.
-            var nodeTypeText = new TextBlock
+            // The fixed width keeps values aligned from row to row.
+            var keyText = new TextBlock
             {
                 Width = 96
             };
-            nodeTypeText.Bind(TextBlock.TextProperty, new Binding(nameof(KVVM.K)));
-            nodeTypeText.Classes.Add("muted");
-            dockPanel.Children.Add(nodeTypeText);
+            keyText.Bind(TextBlock.TextProperty, new Binding(nameof(KVVM.K)));
+            keyText.Classes.Add("muted");
+            dockPanel.Children.Add(keyText);
 
-            // The message must stay the last child. DockPanel fills the remaining width with its
-            // last child, and the node type docks left by default.
-            var messageText = new TextBlock
+            // The value must stay the last child. DockPanel fills the remaining width with its
+            // last child, and the key docks left by default.
+            var valueText = new TextBlock
             {
                 FontSize = 13,
                 TextWrapping = TextWrapping.Wrap
             };
-            messageText.Bind(TextBlock.TextProperty, new Binding(nameof(KVVM.V)));
-            dockPanel.Children.Add(messageText);
+            valueText.Bind(TextBlock.TextProperty, new Binding(nameof(KVVM.V)));
+            dockPanel.Children.Add(valueText);
 
             return dockPanel;
         }
