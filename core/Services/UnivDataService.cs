@@ -8,7 +8,7 @@ namespace Lime.Core.Services;
 /// <summary>대학 입결·학과 정보 검색. 자료는 함께 배포되는 univ.json(가상의 예시 대학)에서 채운다.</summary>
 public class UnivDataService(LimeDbContext db)
 {
-    private const int MaxResults = 120;
+    public const int MaxResults = 120;
     // Endings of a career hope that are not part of a unit name ("물리치료사" → "물리치료").
     private static readonly string[] Endings = ["전문가", "학과", "학부", "전공", "교사", "사", "과"];
 

@@ -83,7 +83,7 @@ public partial class MainViewModel
             G(r.Semesters.ElementAtOrDefault(0)), G(r.Semesters.ElementAtOrDefault(1)),
             G(r.Semesters.ElementAtOrDefault(2)), G(r.Semesters.ElementAtOrDefault(3)), G(r.Total))));
         HasNaesin = o?.NaesinAverage != null;
-        _univMatchMy = o?.NaesinAverage;
+        _naesinAverage = o?.NaesinAverage;
 
         Fill(Career, (o?.Career ?? []).Select(c => new KVVM(c.Key, c.Value)));
         Fill(Life, (o?.Life ?? []).Select(c => new KVVM(c.Key, c.Value)));

@@ -23,7 +23,7 @@ public partial class MainViewModel : ViewModelBase
     public const string CatSettingKey = "ui.cat";
 
     private int _editingLogId;
-    private double? _univMatchMy;
+    private double? _naesinAverage;
     private bool _loadingSettings;
     private CancellationTokenSource? _guideDebounce;
     private int _currentSid;
@@ -406,11 +406,11 @@ public partial class MainViewModel : ViewModelBase
             var head = string.Join(" · ", gaps.Take(4).Select(g => $"{g.Grade}-{g.Semester} {g.Subject}"));
             // Gaps whose reason mentions missing grades count as "no grade". All others count as
             // "no enrollment record".
-            var noRec = gaps.Count(g => g.Why.Contains("성적이 없"));
-            var unused = gaps.Count - noRec;
-            string kind = noRec > 0 && unused > 0
-                ? $"성적 없음 {noRec} · 수강 기록 없음 {unused}"
-                : noRec > 0 ? $"수강 신청했는데 성적이 없는 과목 {noRec}개" : $"성적은 있는데 수강 기록이 없는 과목 {unused}개";
+            var noGrade = gaps.Count(g => g.Why.Contains("성적이 없"));
+            var noEnrollment = gaps.Count - noGrade;
+            string kind = noGrade > 0 && noEnrollment > 0
+                ? $"성적 없음 {noGrade} · 수강 기록 없음 {noEnrollment}"
+                : noGrade > 0 ? $"수강 신청했는데 성적이 없는 과목 {noGrade}개" : $"성적은 있는데 수강 기록이 없는 과목 {noEnrollment}개";
             // At most four gaps are listed. With 6 gaps, the text ends with "외 2".
             SubjectGapText = $"⚠ {kind} — {head}{(gaps.Count > 4 ? $" 외 {gaps.Count - 4}" : "")}";
         }
@@ -501,13 +501,13 @@ public partial class MainViewModel : ViewModelBase
 
         var bundles = new Lime.Core.Services.DocService(db).GetBundlesAsync().GetAwaiter().GetResult();
         HomeBundles.Clear();
-        int all2 = all.Count;
+        int studentCount = all.Count;
         foreach (var b in bundles)
         {
             // Progress for each bundle is counted against all students across every grade and
             // class, not just the selected one.
             int done = db.Documents.Count(d => d.BundleId == b.Id && d.Status == "완료");
-            HomeBundles.Add(new BundleProgVM(b.Name, done, all2, $"{done}/{all2}명"));
+            HomeBundles.Add(new BundleProgVM(b.Name, done, studentCount, $"{done}/{studentCount}명"));
         }
         var recent = new List<(DateTime At, RecentVM Item)>();
         foreach (var c in db.CounselingLogs.AsNoTracking().Include(l => l.Student).OrderByDescending(l => l.CreatedAt).Take(4))
@@ -520,13 +520,13 @@ public partial class MainViewModel : ViewModelBase
         Fill(HomeRecent, recent.OrderByDescending(x => x.At).Take(5).Select(x => x.Item));
 
         HomeNotices.Clear();
-        if (all2 > 0 && !db.CurriculumSubjects.Any())
+        if (studentCount > 0 && !db.CurriculumSubjects.Any())
             HomeNotices.Add(new NoticeVM("학교 교육과정 편제표", "아직 넣지 않았습니다. 넣으면 학년·학기별 개설 과목으로 수강 학생을 정하고, 내신 산출의 단위수도 편제표 값으로 맞춰집니다.", "편제표 올리기…"));
         if (HomeBundles.Count > 0)
         {
             var b = HomeBundles[0];
             // Only the first bundle gets the pending-count notice.
-            HomeNotices.Add(new NoticeVM("나이스 학기말 입력", $"'{b.Name}' 미작성 {all2 - (int)b.Done}명 — 마감 전 완료 필요", null));
+            HomeNotices.Add(new NoticeVM("나이스 학기말 입력", $"'{b.Name}' 미작성 {studentCount - (int)b.Done}명 — 마감 전 완료 필요", null));
         }
         HomeNotices.Add(new NoticeVM("생기부 표현 검사", "둥근따옴표·이중 공백·플랫폼명은 작성 중 자동 검사됩니다", null));
         HomeNotices.Add(new NoticeVM("백업 권장", "암호화 백업 파일을 주기적으로 내보내 개인 드라이브에 보관하세요", null));
@@ -634,7 +634,7 @@ public partial class MainViewModel : ViewModelBase
     {
         string head = isHope ? "진로희망 '" + kw + "' 학과" : "'" + kw + "' 검색";
         // With no internal average known, "-" is shown in place of the grade.
-        return head + " · 내 내신 " + (_univMatchMy?.ToString("0.00") ?? "-")
+        return head + " · 내 내신 " + (_naesinAverage?.ToString("0.00") ?? "-")
             + "등급 기준 · 컷 = 작년 합격자 하위 70% 지점의 등급 · 지원권=합격선 안 / 근접=0.3차 이내 / 도전=그 밖 — 참고용, 최종 확인은 대학 요강";
     }
 
@@ -644,7 +644,7 @@ public partial class MainViewModel : ViewModelBase
         string q = UnivMatchQuery.Trim();
         if (q.Length == 0) { return; }
         using var db = Program.OpenDb();
-        var (kw, rows) = new UnivDataService(db).MatchForHopeAsync(q, _univMatchMy).GetAwaiter().GetResult();
+        var (kw, rows) = new UnivDataService(db).MatchForHopeAsync(q, _naesinAverage).GetAwaiter().GetResult();
         UnivMatches.Clear();
         foreach (var m in rows)
         {

@@ -133,9 +133,9 @@ namespace Lime.App.ViewModels
         {
             // This toggles: if any row is unpicked, every row gets picked. Otherwise every row is
             // cleared.
-            var all = Rows.Any(r => !r.Picked);
-            foreach (var r in Rows) r.Picked = all;
-            Msg = all ? $"{Rows.Count}명 선택" : "선택 해제";
+            var pickAll = Rows.Any(r => !r.Picked);
+            foreach (var r in Rows) r.Picked = pickAll;
+            Msg = pickAll ? $"{Rows.Count}명 선택" : "선택 해제";
         }
 
         /// <summary>체크한 학생의 <see cref="ApplyField"/>을 <see cref="ApplyValue"/>로.</summary>

@@ -73,12 +73,12 @@ public partial class ScoreEditViewModel : ViewModelBase
                 {
                     var subj = c.Subject.Trim();
                     // Text that fails to parse becomes null instead of raising an error.
-                    double? value = double.TryParse(c.Value, out var v) ? v : (double?)null;
+                    double? value = double.TryParse(c.Value, out var v) ? v : null;
                     // Only the pair for this exam kind is set; the other pair stays null.
-                    int? grade = !IsMock && int.TryParse(c.Grade, out var g) ? g : (int?)null;
-                    int? g9 = IsMock && int.TryParse(c.Grade, out var g9v) ? g9v : (int?)null;
-                    int? extra = !IsMock && int.TryParse(c.Extra, out var e) ? e : (int?)null;
-                    double? pct = IsMock && double.TryParse(c.Extra, out var p) ? p : (double?)null;
+                    int? grade = !IsMock && int.TryParse(c.Grade, out var g) ? g : null;
+                    int? g9 = IsMock && int.TryParse(c.Grade, out var g9v) ? g9v : null;
+                    int? extra = !IsMock && int.TryParse(c.Extra, out var e) ? e : null;
+                    double? pct = IsMock && double.TryParse(c.Extra, out var p) ? p : null;
                     return new StudentService.ScoreCellInput(subj, value, grade, g9, extra, pct);
                 }).ToList();
 

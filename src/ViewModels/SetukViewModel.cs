@@ -326,7 +326,7 @@ public partial class SetukViewModel : ViewModelBase
         // Moving to the next student goes through the owner, which is expected to call LoadFor.
         // Otherwise the same document is reloaded so the fields and progress match what was
         // stored.
-        if (next) _owner.MoveCommand.Execute("next"); else LoadDoc();   // 저장하면 다음 학생(REQ-20)
+        if (next) _owner.MoveCommand.Execute("next"); else LoadDoc();   // 저장하면 다음 학생
     }
 
     /// <summary>NEIS 양식 경로를 기억하고 미리보기를 갱신한다.</summary>

@@ -1,23 +1,3 @@
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Data;
-using Avalonia.Data.Converters;
-using Avalonia.Input;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
-using Avalonia.Styling;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Lime.App.ViewModels;
-using Microsoft.EntityFrameworkCore;
-using System.Net.Http;
-using CoreTabItem = Avalonia.Controls.TabItem;
-using CoreWindow = Avalonia.Controls.Window;
-
 namespace Lime.App.ViewModels
 {
     public record ActVM(string Name, string When);

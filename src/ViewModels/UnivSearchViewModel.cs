@@ -90,7 +90,7 @@ public partial class UnivSearchViewModel : ViewModelBase
         debounce?.Cancel();
         SuggestOpen = false;
 
-        var (vm, related, majors) = await Task.Run(async () =>
+        var (results, related, majors) = await Task.Run(async () =>
         {
             using var db = Program.OpenDb();
             var us = new UnivDataService(db);
@@ -101,7 +101,7 @@ public partial class UnivSearchViewModel : ViewModelBase
         });
 
         Results.Clear();
-        foreach (var r in vm)
+        foreach (var r in results)
         {
             string? g70 = r.G70.HasValue ? (r.G70.Value).ToString("0.00") : null;
             // The cutoff column shows G70 when present, otherwise G50, otherwise "-".
@@ -121,10 +121,10 @@ public partial class UnivSearchViewModel : ViewModelBase
         // 결과 대학별 모집요강 참조 링크
         RefLinks.Clear();
         // Reference links come from at most the first 8 distinct universities, in result order.
-        foreach (var u in vm.Select(r => r.Univ).Distinct().Take(8))
-        foreach (var (yr, year) in UnivDataService.RefsFor(u))
-            RefLinks.Add(new RefLinkVM(u + " " + yr,
-                "https://portal.example/api/public/ref/" + Uri.EscapeDataString(year)));
+        foreach (var u in results.Select(r => r.Univ).Distinct().Take(8))
+        foreach (var (label, key) in UnivDataService.RefsFor(u))
+            RefLinks.Add(new RefLinkVM(u + " " + label,
+                "https://portal.example/api/public/ref/" + Uri.EscapeDataString(key)));
         HasRefs = RefLinks.Count > 0;
 
         Majors.Clear();
@@ -136,6 +136,6 @@ public partial class UnivSearchViewModel : ViewModelBase
 
         HasResults = true;
         // A count of exactly 120 is labelled as the top 120.
-        Summary = $"'{kw}' {vm.Count}건" + (vm.Count == 120 ? " (상위 120건)" : "");
+        Summary = $"'{kw}' {results.Count}건" + (results.Count == UnivDataService.MaxResults ? " (상위 120건)" : "");
     }
 }

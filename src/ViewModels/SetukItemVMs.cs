@@ -36,5 +36,5 @@ public record MissVM(string Text, int Sid);
 /// <summary>묶음등록 학생 행 (체크 + 학생 + 모드/횟수 상태).</summary>
 public record BundleStudentVM(int Sid, string Label, string StatusText, string StatusColor);
 
-/// <summary>상·하반기 기본 묶음 프리셋 — 버튼 라벨/상태문 (프리뷰 와이어링).</summary>
+/// <summary>상·하반기 기본 묶음 프리셋 — 버튼 라벨/상태문.</summary>
 public record BundlePreset(string Name, string Kind, string Limit);
