@@ -43,7 +43,7 @@ public static class SeedData
             }
         Bundle B(string name, int limit, string kind) => db.Bundles.FirstOrDefault(b => b.Name == name) ?? db.Bundles.Add(new Bundle { Name = name, ByteLimit = limit, Kind = kind }).Entity;
         var kor = B("공통국어1 세특", 1500, "세특(과목)");
-        var job = B("진로활동", 2100, "창체-진로");
+        var careerBundle = B("진로활동", 2100, "창체-진로");
         await db.SaveChangesAsync().ConfigureAwait(false);
         var curr = db.CurriculumSubjects.Where(c => c.Grade == 1).ToList();
         for (int i = 0; i < studs.Count; i++)
@@ -82,7 +82,7 @@ public static class SeedData
             "매체 자료의 관점과 표현 방식을 비교하는 수업에서 광고 문구의 설득 전략을 분석하여 발표함. 자료의 출처를 꼼꼼히 확인하는 습관이 있음."];
         for (int i = 0; i < korTexts.Length; i++)
             db.Documents.Add(new Document { StudentId = studs[i].Id, BundleId = kor.Id, Body = korTexts[i], Status = "완료", FieldsJson = "{}", UpdatedAt = new DateTime(y, 7, 10 + i, 14, 0, 0) });
-        db.Documents.Add(new Document { StudentId = studs[0].Id, BundleId = job.Id, Status = "완료", FieldsJson = "{}", UpdatedAt = new DateTime(y, 7, 15, 10, 0, 0),
+        db.Documents.Add(new Document { StudentId = studs[0].Id, BundleId = careerBundle.Id, Status = "완료", FieldsJson = "{}", UpdatedAt = new DateTime(y, 7, 15, 10, 0, 0),
             Body = "진로 박람회에서 물리치료사의 업무와 재활 과정을 체험하고, 근골격계 손상의 회복 원리를 조사하여 보고서로 정리함. 보건계열 진학을 위해 생명과학 관련 독서를 꾸준히 이어 감." });
         if (!db.AppSettings.Any(a => a.Key == "seed.demo")) db.AppSettings.Add(new AppSetting { Key = "seed.demo", Value = "1" });
         await db.SaveChangesAsync().ConfigureAwait(false);

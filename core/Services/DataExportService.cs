@@ -18,12 +18,12 @@ public class DataExportService(LimeDbContext db)
     public Task<DataExportResult> ExportClassAsync(int grade, int classNo, string outPath) =>
         Export(db.Students.AsNoTracking().Where(s => s.Grade == grade && s.ClassNo == classNo).OrderBy(s => s.Sid).ToList(), $"{classNo}반 학생이 없습니다", outPath);
 
-    Task<DataExportResult> Export(List<Student> students, string none, string outPath)
+    Task<DataExportResult> Export(List<Student> students, string emptyMessage, string outPath)
     {
-        if (students.Count == 0) throw new InvalidOperationException(none);
-        var by = students.ToDictionary(s => s.Id);
-        var ids = by.Keys.ToList();
-        object?[] R(int id, params object?[] rest) => [by[id].Sid, by[id].Name, .. rest];
+        if (students.Count == 0) throw new InvalidOperationException(emptyMessage);
+        var byId = students.ToDictionary(s => s.Id);
+        var ids = byId.Keys.ToList();
+        object?[] Row(int id, params object?[] rest) => [byId[id].Sid, byId[id].Name, .. rest];
 
         var data = new Dictionary<string, List<object?[]>>
         {
@@ -31,17 +31,17 @@ public class DataExportService(LimeDbContext db)
             ["성적"] = (from s in db.Scores join e in db.Exams on s.ExamId equals e.Id
                         where ids.Contains(s.StudentId) orderby e.Date, e.Id, s.StudentId, s.Id
                         select new { s, e }).AsNoTracking().AsEnumerable()
-                .Select(x => R(x.s.StudentId, x.e.Name, x.e.Type, x.e.Semester, x.s.Subject, x.s.Value, x.s.Grade5, x.s.Grade9, x.s.Rank, x.s.Percentile)).ToList(),
+                .Select(x => Row(x.s.StudentId, x.e.Name, x.e.Type, x.e.Semester, x.s.Subject, x.s.Value, x.s.Grade5, x.s.Grade9, x.s.Rank, x.s.Percentile)).ToList(),
             ["활동"] = db.Participations.Where(p => ids.Contains(p.StudentId)).OrderBy(p => p.StudentId).ThenBy(p => p.Activity.Name)
-                .Select(p => new { p.StudentId, p.Activity.Name, p.Activity.Date }).AsEnumerable().Select(x => R(x.StudentId, x.Name, x.Date)).ToList(),
+                .Select(p => new { p.StudentId, p.Activity.Name, p.Activity.Date }).AsEnumerable().Select(x => Row(x.StudentId, x.Name, x.Date)).ToList(),
             ["상담"] = db.CounselingLogs.AsNoTracking().Where(l => ids.Contains(l.StudentId)).OrderBy(l => l.StudentId).ThenBy(l => l.CreatedAt)
-                .AsEnumerable().Select(l => R(l.StudentId, l.CreatedAt, l.Content)).ToList(),
+                .AsEnumerable().Select(l => Row(l.StudentId, l.CreatedAt, l.Content)).ToList(),
             ["수강신청"] = db.Enrollments.AsNoTracking().Where(x => ids.Contains(x.StudentId)).OrderBy(x => x.StudentId).ThenBy(x => x.Grade).ThenBy(x => x.Semester).ThenBy(x => x.Id)
-                .AsEnumerable().Select(x => R(x.StudentId, x.Grade, x.Semester, x.Subject)).ToList(),
+                .AsEnumerable().Select(x => Row(x.StudentId, x.Grade, x.Semester, x.Subject)).ToList(),
             ["진로"] = db.CareerRecords.AsNoTracking().Where(x => ids.Contains(x.StudentId)).OrderBy(x => x.StudentId).ThenBy(x => x.Id)
-                .AsEnumerable().Select(x => R(x.StudentId, x.Label, x.Hope, x.Field, x.Detail)).ToList(),
+                .AsEnumerable().Select(x => Row(x.StudentId, x.Label, x.Hope, x.Field, x.Detail)).ToList(),
             ["생활"] = db.LifeRecords.AsNoTracking().Where(x => ids.Contains(x.StudentId)).OrderBy(x => x.StudentId).ThenBy(x => x.Id)
-                .AsEnumerable().Select(x => R(x.StudentId, x.Key, x.Value)).ToList(),
+                .AsEnumerable().Select(x => Row(x.StudentId, x.Key, x.Value)).ToList(),
         };
 
         using var wb = new XLWorkbook();

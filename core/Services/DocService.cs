@@ -2,7 +2,7 @@ using System.Text.Json;
 using Lime.Core.Data;
 using Lime.Core.Models;
 using Microsoft.EntityFrameworkCore;
-using Rx = System.Text.RegularExpressions.Regex;
+using System.Text.RegularExpressions;
 
 namespace Lime.Core.Services;
 
@@ -137,7 +137,7 @@ public class DocService(LimeDbContext db)
     {
         if (r.Pattern.Length == 0) return false;
         if (!r.Regex) return text.Contains(r.Pattern, StringComparison.Ordinal);
-        try { return Rx.IsMatch(text, r.Pattern); }
+        try { return Regex.IsMatch(text, r.Pattern); }
         catch (ArgumentException) { return false; }
     }
 

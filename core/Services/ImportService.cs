@@ -59,7 +59,7 @@ public class ImportService(LimeDbContext db)
         st.Status = Nul(r["학적"]) ?? st.Status;
         st.MidRank = Nul(r["중학교 내신"]) ?? st.MidRank;
         st.Club = Nul(r["동아리"]) ?? st.Club;
-        int sk = Key(st);
+        int studentId = Key(st);
 
         switch (kind)
         {
@@ -72,21 +72,21 @@ public class ImportService(LimeDbContext db)
                 double? value = r.Num("원점수"), pct = r.Num("백분위");
                 int? g5 = r.Int("등급(5)") ?? (mock ? null : r.Int("등급")), g9 = r.Int("등급(9)") ?? (mock ? r.Int("등급") : null), rank = r.Int("석차");
                 if (value == null && g5 == null && g9 == null && rank == null && pct == null) return "점수가 없음";
-                int ek = Key(exam);
-                var s = Get(x => x.StudentId == sk && x.ExamId == ek && x.Subject == subject,
-                    () => new Score { StudentId = sk, ExamId = ek, Subject = subject });
+                int examId = Key(exam);
+                var s = Get(x => x.StudentId == studentId && x.ExamId == examId && x.Subject == subject,
+                    () => new Score { StudentId = studentId, ExamId = examId, Subject = subject });
                 (s.Value, s.Grade5, s.Grade9, s.Rank, s.Percentile) = (value ?? s.Value, g5 ?? s.Grade5, g9 ?? s.Grade9, rank ?? s.Rank, pct ?? s.Percentile);
                 _scores++;
                 break;
             }
             case "활동":
             {
-                var an = r["활동"];
-                if (an.Length == 0) return "활동 이름이 없음";
-                var act = Get(a => a.Name == an, () => new Activity { Name = an });
+                var activityName = r["활동"];
+                if (activityName.Length == 0) return "활동 이름이 없음";
+                var act = Get(a => a.Name == activityName, () => new Activity { Name = activityName });
                 act.Date = r.Date("날짜") ?? act.Date;
-                int ak = Key(act);
-                Get(p => p.StudentId == sk && p.ActivityId == ak, () => new Participation { StudentId = sk, ActivityId = ak });
+                int activityId = Key(act);
+                Get(p => p.StudentId == studentId && p.ActivityId == activityId, () => new Participation { StudentId = studentId, ActivityId = activityId });
                 _parts++;
                 break;
             }
@@ -94,12 +94,12 @@ public class ImportService(LimeDbContext db)
             {
                 var text = r["내용"];
                 if (text.Length == 0) return "내용이 없음";
-                var at = r.Date("날짜") ?? (r["날짜"].Length == 0 ? _now : (DateTime?)null);
+                var at = r.Date("날짜") ?? (r["날짜"].Length == 0 ? _now : null);
                 if (at is not { } when) return $"날짜 '{r["날짜"]}'을(를) 알 수 없음";
                 // The same note on the same day is not added twice (re-importing an export).
                 DateTime day = when.Date, next = day.AddDays(1);
-                Get(l => l.StudentId == sk && l.Content == text && l.CreatedAt >= day && l.CreatedAt < next,
-                    () => { _counsel++; return new CounselingLog { StudentId = sk, CreatedAt = when, Content = text }; });
+                Get(l => l.StudentId == studentId && l.Content == text && l.CreatedAt >= day && l.CreatedAt < next,
+                    () => { _counsel++; return new CounselingLog { StudentId = studentId, CreatedAt = when, Content = text }; });
                 break;
             }
             case "수강신청":
@@ -108,8 +108,8 @@ public class ImportService(LimeDbContext db)
                 int grade = r.Int("학년") ?? st.Grade;
                 if (r.Int("학기") is not (1 or 2) || subject.Length == 0) return "학기(1·2)나 과목이 없음";
                 int sem = r.Int("학기")!.Value;
-                Get(e => e.StudentId == sk && e.Grade == grade && e.Semester == sem && e.Subject == subject,
-                    () => new Enrollment { StudentId = sk, Grade = grade, Semester = sem, Subject = subject });
+                Get(e => e.StudentId == studentId && e.Grade == grade && e.Semester == sem && e.Subject == subject,
+                    () => new Enrollment { StudentId = studentId, Grade = grade, Semester = sem, Subject = subject });
                 _enrolls++;
                 break;
             }
@@ -117,7 +117,7 @@ public class ImportService(LimeDbContext db)
             {
                 var label = r["시기"];
                 if (label.Length == 0) return "시기가 없음";
-                var c = Get(x => x.StudentId == sk && x.Label == label, () => new CareerRecord { StudentId = sk, Label = label });
+                var c = Get(x => x.StudentId == studentId && x.Label == label, () => new CareerRecord { StudentId = studentId, Label = label });
                 (c.Hope, c.Field, c.Detail) = (Nul(r["희망"]) ?? c.Hope, Nul(r["계열"]) ?? c.Field, Nul(r["상세"]) ?? c.Detail);
                 _career.Add(sid);
                 break;
@@ -126,7 +126,7 @@ public class ImportService(LimeDbContext db)
             {
                 var key = r["항목"];
                 if (key.Length == 0) return "항목이 없음";
-                Get(x => x.StudentId == sk && x.Key == key, () => new LifeRecord { StudentId = sk, Key = key }).Value = Nul(r["내용"]);
+                Get(x => x.StudentId == studentId && x.Key == key, () => new LifeRecord { StudentId = studentId, Key = key }).Value = Nul(r["내용"]);
                 _career.Add(sid);
                 break;
             }

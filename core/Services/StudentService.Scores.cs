@@ -113,7 +113,7 @@ public partial class StudentService
         var marks = sems.SelectMany((sem, i) => scores
             .Where(s => jipil.Any(e => e.Id == s.ExamId && (e.Grade, e.Semester) == sem) && (nine ? s.Grade9 : s.Grade5) != null)
             .GroupBy(s => s.Subject)
-            .Select(g => (Sem: i, Subject: g.Key, Avg: g.Average(s => (double)(nine ? s.Grade9 : s.Grade5)!.Value),
+            .Select(g => (Sem: i, Subject: g.Key, Avg: g.Average(s => (nine ? s.Grade9 : s.Grade5)!.Value),
                 W: Math.Max(1, curr.FirstOrDefault(c => c.Grade == sem.Grade && c.Semester == sem.Semester && c.Subject == g.Key)?.Credit ?? 1)))).ToList();
         static double? Avg(IEnumerable<(int Sem, string Subject, double Avg, int W)> xs) =>
             xs.Any() ? Math.Round(xs.Sum(x => x.Avg * x.W) / xs.Sum(x => x.W), 2) : null;

@@ -81,17 +81,17 @@ public class UnivDataService(LimeDbContext db)
         if (withMajor) names = names.Union(majors.Select(m => m.Major)).ToList();
 
         bool Has(string n) => n.ToLowerInvariant().Contains(k);
-        var words = names.Where(Has).SelectMany(Words).ToHashSet();
+        var words = names.Where(Has).SelectMany(Bigrams).ToHashSet();
         var fields = majors.Where(m => Has(m.Major) || m.Field == keyword.Trim()).Select(m => m.Field).ToHashSet();
         return names.Where(n => !Has(n))
-            .Select(n => (n, word: Words(n).Any(words.Contains), field: majors.Any(m => m.Major == n && fields.Contains(m.Field))))
+            .Select(n => (n, word: Bigrams(n).Any(words.Contains), field: majors.Any(m => m.Major == n && fields.Contains(m.Field))))
             .Where(x => x.word || x.field)
             .OrderByDescending(x => x.word).ThenBy(x => x.n, StringComparer.Ordinal)
             .Select(x => x.n).Take(10).ToList();
     }
 
     // Two-letter pieces of a name without its trailing "과" (물리치료학과 → 물리, 리치, 치료, 료학).
-    private static IEnumerable<string> Words(string name)
+    private static IEnumerable<string> Bigrams(string name)
     {
         string s = name.EndsWith('과') ? name[..^1] : name;
         for (int i = 0; i + 2 <= s.Length; i++) yield return s.Substring(i, 2);
@@ -122,7 +122,7 @@ public class UnivDataService(LimeDbContext db)
             {
                 double? cut = r.G70 ?? r.G50;
                 return new HopeMatch(r.Univ + (r.Campus is not (null or "서울") ? " " + r.Campus : ""), r.Unit, r.Track ?? "",
-                    F(r.Ratio, "0.##"), F(r.GAvg, "0.00"), F(cut, "0.00"), Verdict(myAverage, cut));
+                    Format(r.Ratio, "0.##"), Format(r.GAvg, "0.00"), Format(cut, "0.00"), Verdict(myAverage, cut));
             }).ToList());
         }
         return (q, []);
@@ -139,7 +139,7 @@ public class UnivDataService(LimeDbContext db)
         while (s.Length > 2) yield return s = s[..^1];
     }
 
-    private static string F(double? v, string format) => v?.ToString(format) ?? "-";
+    private static string Format(double? v, string format) => v?.ToString(format) ?? "-";
 
     // Lower grade is better: inside the cut → 지원권, within 0.3 → 근접, beyond → 도전.
     private static string Verdict(double? my, double? cut) => (my, cut) switch

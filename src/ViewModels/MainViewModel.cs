@@ -482,7 +482,7 @@ public partial class MainViewModel : ViewModelBase
         CanRestoreDemo = !db.Students.Any();
         IsRestricted = false;
 
-        var all = new List<(Lime.Core.Services.RosterRow R, string Cls)>();
+        var all = new List<(Lime.Core.Services.RosterRow R, string Label)>();
         foreach (var gc in _gradeClasses)
             foreach (var r in studentSvc.GetRosterAsync(gc.grade, gc.cls).GetAwaiter().GetResult())
                 all.Add((r, $"{gc.grade}학년 {gc.cls}반 {r.Num}번"));
@@ -492,11 +492,11 @@ public partial class MainViewModel : ViewModelBase
         var uncounseled = all.Where(x => !x.R.Counseled).ToList();
         // The home card shows at most 14 uncounseled students, and the header reports the full
         // count.
-        Fill(HomeUncounseled, uncounseled.Take(14).Select(x => new HomeItemVM(x.R.Sid, x.R.Name, x.Cls)));
+        Fill(HomeUncounseled, uncounseled.Take(14).Select(x => new HomeItemVM(x.R.Sid, x.R.Name, x.Label)));
         UncounseledText = uncounseled.Count > 14 ? $"{uncounseled.Count}명 · 앞 14명 표시" : $"{uncounseled.Count}명";
 
         var drops = all.Where(x => x.R.Drop).ToList();
-        Fill(HomeDrops, drops.Take(10).Select(x => new HomeItemVM(x.R.Sid, x.R.Name, x.Cls + " · 직전 지필 대비 하락")));
+        Fill(HomeDrops, drops.Take(10).Select(x => new HomeItemVM(x.R.Sid, x.R.Name, x.Label + " · 직전 지필 대비 하락")));
         DropText = drops.Count > 10 ? $"{drops.Count}명 · 앞 10명 표시" : $"{drops.Count}명";
 
         var bundles = new Lime.Core.Services.DocService(db).GetBundlesAsync().GetAwaiter().GetResult();

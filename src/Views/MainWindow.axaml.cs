@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         if (savedSid is { } id) vm.RefreshStudent(id);
     }
 
-    // --- 0.8.0: 관리(명부·교육과정·학적) ---
+    // --- 관리(명부·교육과정·학적) ---
     private async void OnCurriculumClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainViewModel vm) return;
@@ -210,13 +210,13 @@ public partial class MainWindow : Window
             vm.RunCurriculumImport(files[0].Path.LocalPath);
     }
 
-    // --- 0.9.2: 엑셀 가져오기 형식 파악 도움 ---
+    // --- 엑셀 가져오기 형식 파악 도움 ---
     private void OnImportHelpClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is MainViewModel vm) vm.ShowImportHelp();
     }
 
-    // --- 0.8.0: 백업·복원 ---
+    // --- 백업·복원 ---
     private async void OnBackupClick(object? sender, RoutedEventArgs e)
     {
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
